@@ -14,7 +14,6 @@ using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Sport;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
-using QuaviNia.XTime.Wechat.Tenpay.Application.Contracts.WechatTenpays.Dto;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 using Soda.Http.Core;
 
@@ -238,7 +237,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     try
                     {
                         var rangMatchData = await _matchDatasManager.CreateAsync(
-                        match.Id,
+                        match.SiteId, match.ChannelId, match.Id,
                         sourceSiteCompany.CompanyId.Value,
                         sourceSiteId,
                         PlayType.Range,
@@ -260,7 +259,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     try
                     {
                         var jinQiuData = await _matchDatasManager.CreateAsync(
-                        match.Id,
+                        match.SiteId, match.ChannelId, match.Id,
                         sourceSiteCompany.CompanyId.Value,
                         sourceSiteId,
                         PlayType.JinQiu,
@@ -279,7 +278,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     try
                     {
                         var shengPingFuData = await _matchDatasManager.CreateAsync(
-                        match.Id,
+                        match.SiteId, match.ChannelId, match.Id,
                         sourceSiteCompany.CompanyId.Value,
                         sourceSiteId,
                         PlayType.ShengPingFu,

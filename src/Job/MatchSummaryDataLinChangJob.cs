@@ -10,7 +10,6 @@ using Volo.Abp.Uow;
 using QuaviNia.XTime.Common.ComponentModel;
 using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.ScheduledTask.BackGroundTask;
-using QuaviNia.XTime.ScheduledTask.Helper;
 using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Sport;
 using QuaviNia.XTime.SportAnalyse.Sport.Admin;
@@ -19,7 +18,6 @@ using QuaviNia.XTime.SportAnalyse.Sport.Dtos;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
 using QuaviNia.XTime.SportAnalyse.Sport.Tasks.Dtos;
 using QuaviNia.XTime.SportAnalyse.Tasks;
-using QuaviNia.XTime.Spider.Admin;
 using Volo.Abp.Data;
 using Volo.Abp.Domain.Repositories;
 

@@ -134,7 +134,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
         {
             long startTime = long.Parse(DateTime.Now.ToString("yyyyMMddHHmm"));
             long endTime = long.Parse(DateTime.Now.AddHours(1).ToString("yyyyMMddHHmm"));
-            var matches = await _matchesRepository.GetListAsync(x => x.StartDate >= startTime && x.StartDate < endTime && x.Status == MatchStatus.NotStarted);
+            var matches = await _matchesRepository.GetListAsync(x => x.StartDate >= startTime && x.StartDate < endTime && x.Status == MatcheStatus.未开赛);
             if (!matches.Any())
             {
                 _logger.LogInformation($"---------------------------{startTime}-{endTime}时间段内无比赛");

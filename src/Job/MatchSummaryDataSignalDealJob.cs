@@ -16,7 +16,6 @@ using QuaviNia.XTime.SportAnalyse.Sport.Admin;
 using QuaviNia.XTime.SportAnalyse.Sport.Admin.Dtos;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
 using QuaviNia.XTime.SportAnalyse.Tasks.Dtos;
-using QuaviNia.XTime.Site.Application.Contracts;
 
 namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 {
@@ -85,7 +84,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     {
                         // This checks every ended match of the tenant that is not deleted. All of
                         // them are loaded into memory before any checking starts.
-                        var matchs = await _matchesRepository.GetListAsync(x => x.Status == Enum.MatchesStatus.Ended && x.IsDeleted == false);
+                        var matchs = await _matchesRepository.GetListAsync(x => x.Status == Enum.MatcheStatus.完场 && x.IsDeleted == false);
                         var matchIds = matchs.Select(x => x.Id).ToList();
                         await SignalMatchDeal(matchIds);
                     }

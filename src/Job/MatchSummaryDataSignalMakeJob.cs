@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
-using SKIT.FlurlHttpClient.Common;
 using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
 using QuaviNia.XTime.SportAnalyse.Sport;

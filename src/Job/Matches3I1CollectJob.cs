@@ -3,13 +3,14 @@ using Quartz;
 using QuaviNia.XTime.Common.ComponentModel;
 using QuaviNia.XTime.Common.Helper.Net;
 using QuaviNia.XTime.Helper;
-using QuaviNia.XTime.SportAnalyse.Domain.Shared.Enum;
 using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Helper;
 using QuaviNia.XTime.SportAnalyse.Sport;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
 using RegexHelper = QuaviNia.XTime.Helper.RegexHelper;
 using HtmlHelper = QuaviNia.XTime.Common.Helper.Net.HtmlHelper;
+using SectionConfigType = QuaviNia.XTime.SportAnalyse.Enum.PlayType;
+using MatchDataType = QuaviNia.XTime.SportAnalyse.Enum.PlayType;
 using System.Linq;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
@@ -154,7 +155,7 @@ public class Matches3I1CollectJob : IJob
                     (await _matchesRepository.GetListAsync(x =>
                         x.StartDate >= startDate &&
                         x.StartDate <= endDate
-                        && x.Status == Domain.Shared.Enums.NormalStatus.InActive
+                        && x.Status == MatcheStatus.未开赛
                     )).ToList();
                 
                 _logger.LogInformation("-----needCollectedMaches:" + JsonHelper.SerializeObject(needCollectedMaches));
@@ -199,7 +200,7 @@ public class Matches3I1CollectJob : IJob
 
             //来源站点指定公司
             List<SourceSiteCompanies> companies = await _sourceSiteCompaniesRepository.GetListAsync(x =>
-                companyIds.Contains(x.CompanyId) && x.SourceSiteId == sourceSiteId);
+                x.CompanyId.HasValue && companyIds.Contains(x.CompanyId.Value) && x.SourceSiteId == sourceSiteId);
 
             // This strips the "ns" prefix to get the site's match id, for example "ns123456"
             // becomes "123456". Replace removes every occurrence, not only a leading one.

@@ -10,8 +10,9 @@ using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Helper;
 using QuaviNia.XTime.SportAnalyse.Sport;
-using QuaviNia.XTime.SportAnalyse.Sport.Dto;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
+using SectionConfigType = QuaviNia.XTime.SportAnalyse.Enum.PlayType;
+using MatchDataType = QuaviNia.XTime.SportAnalyse.Enum.PlayType;
 
 namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 {
@@ -174,7 +175,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
                 {
                     //获取需要采集的公司
-                    var needCollectedCompany = await _companiesRepository.FirstOrDefaultAsync(x => x.IsCollect == true && x.Status == CompanyStatus.Enable && x.Code == jingCaiCode);
+                    var needCollectedCompany = await _companiesRepository.FirstOrDefaultAsync(x => x.IsCollect == true && x.Status == QuaviNia.XTime.Enum.Status.Normal && x.Code == jingCaiCode);
                     // Only one company is collected: code "jingcai", flagged for collection and
                     // enabled. Every odds row of the run is stored under this company; if none
                     // matches, nothing is read.

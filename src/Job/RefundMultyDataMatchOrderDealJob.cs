@@ -1,12 +1,9 @@
 using Microsoft.Extensions.Logging;
 using Quartz;
-using Volo.Abp.Auditing;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
-using QuaviNia.XTime.Common.BaseDtos;
 using QuaviNia.XTime.Common.ComponentModel;
 using QuaviNia.XTime.Helper;
-using QuaviNia.XTime.Models.SportAnalyse.Dtos;
 using QuaviNia.XTime.Site.Payment;
 using QuaviNia.XTime.Site.User.Manager;
 using QuaviNia.XTime.SportAnalyse.Enum;
@@ -113,7 +110,7 @@ public class RefundMultyDataMatchOrderDealJob(ILogger<RefundMultyDataMatchOrderD
             {
                 continue;
             }
-            var shengPingFuSumaryDataMulty= await matchSummaryDataMultyRepository.FirstOrDefaultAsync(x=>x.MatchId==matchId&& x.Type== MatchSummaryDataType.ShengPingFu);
+            var shengPingFuSumaryDataMulty= await matchSummaryDataMultyRepository.FirstOrDefaultAsync(x=>x.MatchId==matchId&& x.Type== PlayType.EuropeOdds);
                 
             // Matches with no multi-source win/draw/loss summary cannot be judged and are skipped.
             if(shengPingFuSumaryDataMulty is null)

@@ -10,7 +10,6 @@ using Volo.Abp.Domain.Repositories;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
 using QuaviNia.XTime.Common.ComponentModel;
-using QuaviNia.XTime.Common.Enums;
 using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.Site.Application;
 using QuaviNia.XTime.Site.Enum.Pay;
@@ -55,7 +54,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
 
 
-        private readonly Helper.RegexHelper _regexHelper = new Helper.RegexHelper();
+        private readonly XTime.Helper.RegexHelper _regexHelper = new XTime.Helper.RegexHelper();
         private readonly Common.Helper.Net.HtmlHelper _htmlHelper = new Common.Helper.Net.HtmlHelper();
 
         public async Task Execute(IJobExecutionContext context)

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Uow;
-using QuaviNia.XTime.Base;
 using QuaviNia.XTime.Common.ComponentModel;
 using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.SportAnalyse.Enum;
@@ -14,6 +13,7 @@ using QuaviNia.XTime.SportAnalyse.Sport;
 using QuaviNia.XTime.SportAnalyse.Sport.Admin;
 using QuaviNia.XTime.SportAnalyse.Sport.Admin.Dtos;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
+using SectionConfigsType = QuaviNia.XTime.SportAnalyse.Enum.PlayType;
 
 namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 {

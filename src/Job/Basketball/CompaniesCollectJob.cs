@@ -10,7 +10,6 @@ using QuaviNia.XTime.Common.Helper.Net;
 using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Sport;
-using QuaviNia.XTime.SportAnalyse.Sport.Handicap;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.MultiTenancy;

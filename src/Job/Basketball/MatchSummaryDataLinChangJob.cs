@@ -117,7 +117,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                 List<List<int>> result = new List<List<int>>();
                 if (!string.IsNullOrEmpty(match.Result))
                 {
-                    result = Helper.JsonHelper.Deserialize<List<List<int>>>(match.Result!);
+                    result = XTime.Helper.JsonHelper.Deserialize<List<List<int>>>(match.Result!);
                 }
                 // Each result entry is a list whose first element is the play type; an empty inner
                 // list would throw here and abort the whole run.
