@@ -7,7 +7,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
     /// <summary>
     /// 赛事分析数据生成
     /// </summary>
-    public class MakeMatchSummaryData : ITransientDependency
+    public partial class MakeMatchSummaryData : ITransientDependency
     {
         /// <summary>
         /// 足球临场分析
