@@ -67,10 +67,8 @@ public class RefundMultyDataMatchOrderDealJob(ILogger<RefundMultyDataMatchOrderD
                 date=matchHelper.GetMatchDate(DateTime.Now);
                 dateSpan = matchHelper.GetMatchDateSpanInt(date);
             }
-            
+            else dateSpan = matchHelper.GetMatchDateSpanInt(args.Date.Value);
 
-            // dateSpan is only filled when no Date is given, so indexing it assumes that branch
-            // ran.
             await RefundOrderDeal(dateSpan[0], dateSpan[1],args.SportId);
         }
         catch (Exception e)

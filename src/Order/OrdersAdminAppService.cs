@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Services;
 using QuaviNia.XTime.SportAnalyse.Domain.Shared.Orders.Dtos;
 using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Order.Admin.Dtos;
+using QuaviNia.XTime.Site.User;
 
 namespace QuaviNia.XTime.SportAnalyse.Domain.Shared.Orders.Dtos
 {
@@ -65,11 +68,31 @@ namespace QuaviNia.XTime.SportAnalyse.Order
 
     public class OrdersAdminAppService : ApplicationService, IOrdersAdminAppService
     {
+        private readonly IUserPromotionCodesRepository _userPromotionCodesRepository;
+        private readonly IConfiguration _configuration;
+
+        public OrdersAdminAppService(IUserPromotionCodesRepository userPromotionCodesRepository, IConfiguration configuration)
+        {
+            _userPromotionCodesRepository = userPromotionCodesRepository;
+            _configuration = configuration;
+        }
+
         /// <summary>
-        /// VIP卡订单分销佣金计算
+        /// VIP卡订单分销佣金计算：订单的邀请码与推广码各自对应的用户(UserPromotionCodes)，
+        /// 每人得 实付金额 × Orders:CommissionRate(appsettings)，截到分；同一用户只得一份
         /// </summary>
-        public Task<List<OrdersDistributionDto>> GetVipCardOrderDistributionAsync(OrdersCommisionDto input)
-            => throw new NotImplementedException("orders issue");
+        public async Task<List<OrdersDistributionDto>> GetVipCardOrderDistributionAsync(OrdersCommisionDto input)
+        {
+            var commission = Math.Round(input.TotalPayMoney * _configuration.GetValue<decimal>("Orders:CommissionRate"), 2, MidpointRounding.ToZero);
+            var codes = new[] { input.InviterCode, input.PromotionCode }.Where(x => !string.IsNullOrEmpty(x)).ToList();
+            if (commission <= 0 || !codes.Any())
+            {
+                return new List<OrdersDistributionDto>();
+            }
+
+            var users = await _userPromotionCodesRepository.GetListAsync(x => codes.Contains(x.Code));
+            return users.Select(x => x.UserId).Distinct().Select(x => new OrdersDistributionDto { UserId = x, Commission = commission }).ToList();
+        }
     }
 }
 
