@@ -31,11 +31,14 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
     {
         private readonly IMatchSummaryDatasRepository _matchSummaryDatasRepository;
         private readonly MatchSummaryDatasManager _matchSummaryDatasManager;
+        private readonly IMatchesAdminAppService _matchesAdminAppService;
 
-        public MatchSummaryDatasAdminAppService(IMatchSummaryDatasRepository matchSummaryDatasRepository, MatchSummaryDatasManager matchSummaryDatasManager)
+        public MatchSummaryDatasAdminAppService(IMatchSummaryDatasRepository matchSummaryDatasRepository, MatchSummaryDatasManager matchSummaryDatasManager,
+            IMatchesAdminAppService matchesAdminAppService)
         {
             _matchSummaryDatasRepository = matchSummaryDatasRepository;
             _matchSummaryDatasManager = matchSummaryDatasManager;
+            _matchesAdminAppService = matchesAdminAppService;
         }
 
         public async Task<MatchSummaryDatasDto> UpdateAsync(Guid matchId, PlayType type, MatchSummaryDatasUpdateRequestDto input)
@@ -64,9 +67,42 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
             };
         }
 
-        public Task CheckResult(MatchesDto match) => throw new NotImplementedException("MatchSummaryDatas CheckResult");
+        /// <summary>
+        /// 每条分析数据按比分判定，记入其 Result，并把 [玩法编码, 1 中/0 不中/-1 无推荐] 合并进赛事的 Result
+        /// </summary>
+        public async Task CheckResult(MatchesDto match)
+        {
+            var flags = new List<List<int>>();
+            foreach (var summary in await _matchSummaryDatasRepository.GetListAsync(x => x.MatchId == match.Id))
+            {
+                if (MatchSummaryAnalysis.Kind(summary.Type) == PlayType.None)
+                {
+                    continue;
+                }
+                var flag = MatchSummaryAnalysis.Verdict(summary.Type, summary.Data, match.HomeTeamScore, match.VisitingTeamScore);
+                await _matchSummaryDatasManager.UpdateAsync(summary, summary.Data, flag, summary.ConfidenceIndex, summary.Source);
+                await _matchSummaryDatasRepository.UpdateAsync(summary, true);
+                flags.Add(new List<int> { (int)summary.Type, flag });
+            }
+            if (flags.Any())
+            {
+                await _matchesAdminAppService.UpdateAsync(match.Id, new MatcheResultUpdateRequestDto { IsAdditional = true, Result = flags });
+            }
+        }
 
-        public Task<PlayType5DataDto> LinChangShengPingFuResultDataDeal(MatchesDto match, string data) => throw new NotImplementedException("LinChangShengPingFuResultDataDeal");
+        /// <summary>
+        /// 胜平负分析数据（单家或多源）的推荐按比分判定：R 为推荐项，D 为各项，IsRight 为是否命中
+        /// </summary>
+        public Task<PlayType5DataDto> LinChangShengPingFuResultDataDeal(MatchesDto match, string data)
+        {
+            var items = MatchSummaryAnalysis.Read(data);
+            return Task.FromResult(new PlayType5DataDto
+            {
+                R = MatchSummaryAnalysis.Pick(PlayType.EuropeOdds, items)?.Label,
+                D = items.SelectMany(x => x.D ?? new()).ToList(),
+                IsRight = MatchSummaryAnalysis.Verdict(PlayType.EuropeOdds, items, match.HomeTeamScore, match.VisitingTeamScore) == 1
+            });
+        }
     }
 
     /// <summary>
@@ -149,11 +185,46 @@ namespace QuaviNia.XTime.SportAnalyse.Sport.Admin
         /// 完场后校验分析结果
         /// </summary>
         Task CheckResult(MatchesDto match);
+
+        /// <summary>
+        /// 新建或替换赛事某玩法的多源分析数据
+        /// </summary>
+        Task UpdateAsync(Guid matchId, PlayType type, string data);
     }
 
     public class MatchSummaryDataMultyAdminAppService : ApplicationService, IMatchSummaryDataMultyAdminAppService
     {
-        public Task CheckResult(MatchesDto match) => throw new NotImplementedException("MatchSummaryDataMulty CheckResult");
+        private readonly IMatchSummaryDataMultyRepository _matchSummaryDataMultyRepository;
+
+        public MatchSummaryDataMultyAdminAppService(IMatchSummaryDataMultyRepository matchSummaryDataMultyRepository)
+        {
+            _matchSummaryDataMultyRepository = matchSummaryDataMultyRepository;
+        }
+
+        /// <summary>
+        /// 每条多源分析数据按比分判定，记入其 Result（1 中、0 不中、-1 无推荐）；赛事的 Result 只记单家分析
+        /// </summary>
+        public async Task CheckResult(MatchesDto match)
+        {
+            foreach (var row in await _matchSummaryDataMultyRepository.GetListAsync(x => x.MatchId == match.Id))
+            {
+                row.Result = MatchSummaryAnalysis.Verdict(row.Type, row.Data, match.HomeTeamScore, match.VisitingTeamScore);
+                await _matchSummaryDataMultyRepository.UpdateAsync(row, true);
+            }
+        }
+
+        public async Task UpdateAsync(Guid matchId, PlayType type, string data)
+        {
+            var row = await _matchSummaryDataMultyRepository.FirstOrDefaultAsync(x => x.MatchId == matchId && x.Type == type);
+            if (row == null)
+            {
+                await _matchSummaryDataMultyRepository.InsertAsync(new MatchSummaryDataMulty(Guid.NewGuid()) { MatchId = matchId, Type = type, Data = data }, true);
+                return;
+            }
+            row.Data = data;
+            row.Result = 0;
+            await _matchSummaryDataMultyRepository.UpdateAsync(row, true);
+        }
     }
 
     /// <summary>
