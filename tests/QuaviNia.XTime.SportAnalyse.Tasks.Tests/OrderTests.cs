@@ -7,6 +7,7 @@ using QuaviNia.XTime.Site.User;
 using QuaviNia.XTime.SportAnalyse.Domain.Shared.Orders.Dtos;
 using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Order;
+using QuaviNia.XTime.SportAnalyse.Sport.Admin;
 using QuaviNia.XTime.SportAnalyse.Tasks.Job;
 using SKIT.FlurlHttpClient.Wechat.TenpayV3;
 using Xunit;
@@ -121,6 +122,34 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
 
             Assert.Equal(new[] { (expected, remark), (RefundStatus.NoProcess, null), (RefundStatus.Refunding, null) },
                 rows.OrderBy(x => x.OutRefundNumber).Select(x => (x.Status, x.Remark)));
+        }
+
+        [Fact]
+        public async Task RefundMultyDataMatchOrderDealJob_refunds_won_orders_of_the_days_wrong_picks()
+        {
+            await using var host = await JobHost.CreateAsync();
+            var section = await Seed.SectionAsync(host);
+            var wrong = await Seed.MatchAsync(host, section, "o7a", 202612101930, MatcheStatus.完场, 0, 1);
+            var right = await Seed.MatchAsync(host, section, "o7b", 202612102000, MatcheStatus.完场, 2, 0);
+            var nextDay = await Seed.MatchAsync(host, section, "o7c", 202612111930, MatcheStatus.完场, 0, 1);
+            const string pickHome = "[{\"CompanyId\":\"00000000-0000-0000-0000-000000000001\",\"R\":null,\"D\":[[\"胜\",\"1.80\",1,0,3],[\"平\",\"3.40\",0,0,0],[\"负\",\"4.20\",0,0,0]]}]";
+            await host.InScopeAsync(async sp =>
+            {
+                foreach (var match in new[] { wrong, right, nextDay })
+                    await sp.GetRequiredService<IMatchSummaryDataMultyAdminAppService>().UpdateAsync(match.Id, PlayType.EuropeOdds, pickHome);
+            });
+            var wechat = new Payments(Guid.NewGuid(), PayType.WechatPay, "m1");
+            var orders = new[] { ("a", wrong, OrderStatus.HaveWin), ("b", wrong, OrderStatus.Complete), ("c", right, OrderStatus.HaveWin), ("d", nextDay, OrderStatus.HaveWin), ("e", wrong, OrderStatus.HaveWin) }
+                .Select(x => Order(x.Item1, 12.34m, x.Item3, matchId: x.Item2.Id.ToString())).ToList();
+            orders.ForEach(x => x.SetPaid(wechat.Id, "wx" + x.No, DateTime.Now));
+            var handled = new RefundOrders(Guid.NewGuid(), Seed.ChannelId, wechat.Id, orders[4].Id, "e", null, "退款", 1234, 1234, "wxe");
+            await host.SeedAsync([wechat, handled, .. orders]);
+
+            await host.RunJobAsync<RefundMultyDataMatchOrderDealJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"SportId\":\"{Seed.FootballId}\",\"Date\":\"2026-12-10\"}}");
+
+            var refunds = (await host.ListAsync<RefundOrders>()).OrderBy(x => x.OutRefundNumber).ToList();
+            Assert.Equal(new[] { "a", "e" }, refunds.Select(x => x.OutRefundNumber));
+            Assert.Equal((RefundStatus.NoProcess, orders[0].Id, wechat.Id, 1234, 1234, "wxa"), (refunds[0].Status, refunds[0].OrderId, refunds[0].PaymentId, refunds[0].Refund, refunds[0].Total, refunds[0].TransactionId));
         }
     }
 }
