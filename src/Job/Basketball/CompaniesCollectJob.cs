@@ -161,6 +161,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                         if (sourceSiteCompany != null) { continue; }
 
                         sourceSiteCompany = await _sourceSiteCompaniesManager.CreateAsync(sourceSiteId, sportId, type, model.Title, code, string.Empty, string.Empty, string.Empty, model.Id, QuaviNia.XTime.Enum.Status.Normal, 0, true);
+                        await _sourceSiteCompaniesRepository.InsertAsync(sourceSiteCompany, true);
 
                     }
                 }
@@ -216,6 +217,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                         if (sourceSiteCompany != null) { continue; }
 
                         sourceSiteCompany = await _sourceSiteCompaniesManager.CreateAsync(sourceSiteId, sportId, type, model.Title, code, string.Empty, string.Empty, string.Empty, model.Id, QuaviNia.XTime.Enum.Status.Normal, 0, true);
+                        await _sourceSiteCompaniesRepository.InsertAsync(sourceSiteCompany, true);
 
                     }
                 }
@@ -271,6 +273,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                         if (sourceSiteCompany != null) { continue; }
 
                         sourceSiteCompany = await _sourceSiteCompaniesManager.CreateAsync(sourceSiteId, sportId, type, model.Title, code, string.Empty, string.Empty, string.Empty, model.Id, QuaviNia.XTime.Enum.Status.Normal, 0, true);
+                        await _sourceSiteCompaniesRepository.InsertAsync(sourceSiteCompany, true);
 
                     }
                 }
