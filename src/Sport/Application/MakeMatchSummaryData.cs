@@ -91,21 +91,6 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
                 && (x.CompanyId == config.CompanyId || sourceCompanyIds.Contains(x.CompanyId)));
             return datas.Select(x => MatchSummaryAnalysis.Analyse(type, x.Data, sectionConfig, match.StartDate)).FirstOrDefault(x => x != null);
         }
-
-        /// <summary>
-        /// 篮球临场让球分析
-        /// </summary>
-        public Task MatchSummaryDataTiTan007BasketBallLinChangRangQiu(Matches match, string matchCodePre, string codePre) => throw new NotImplementedException("MatchSummaryDataTiTan007BasketBallLinChangRangQiu");
-
-        /// <summary>
-        /// 篮球临场进球分析
-        /// </summary>
-        public Task MatchSummaryDataTiTan007BasketBallLinChangJinQiu(Matches match, string matchCodePre, string codePre) => throw new NotImplementedException("MatchSummaryDataTiTan007BasketBallLinChangJinQiu");
-
-        /// <summary>
-        /// 篮球临场胜负分析
-        /// </summary>
-        public Task MatchSummaryDataTiTan007BasketBallLinChangShengFu(Matches match, string matchCodePre, string codePre) => throw new NotImplementedException("MatchSummaryDataTiTan007BasketBallLinChangShengFu");
     }
 
     /// <summary>
