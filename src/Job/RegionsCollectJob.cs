@@ -386,11 +386,11 @@ public class RegionsCollectJob : IJob, IUnitOfWorkEnabled
             SectionType sectionType = SectionType.Guoji;
             if (competitions.Type == 1)
             {
-                sectionType = SectionType.Ouzhou;
+                sectionType = SectionType.League;
             }
             else if (competitions.Type == 2)
             {
-                sectionType = SectionType.Beimei;
+                sectionType = SectionType.Cup;
             }
             else if (competitions.Type == 3)
             {

@@ -6,6 +6,7 @@ using QuaviNia.XTime.Common.Helper.Net;
 using QuaviNia.XTime.Enum;
 using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.SportAnalyse.Domain.Shared;
+using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.Sport;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
 using Microsoft.Extensions.Logging;
@@ -117,11 +118,9 @@ public class TodayMatchesCollectJob : IJob
                 //采集范围  
                 var startCollectDate = DateTime.Now.AddDays(-8);
                 var endCollectDate = DateTime.Now.AddDays(8);
-                // The bound packs the timestamp as yyyyMMddHHmm, which has twelve digits and so
-                // exceeds int range; int.Parse throws OverflowException here, and the outer catch
-                // logs it.
-                var startCollectDateInt = int.Parse(startCollectDate.ToString("yyyyMMddHHmm"));
-                var endCollectDateInt = int.Parse(endCollectDate.ToString("yyyyMMddHHmm"));
+                // The bound packs the timestamp as yyyyMMddHHmm, which has twelve digits, so it is a long.
+                var startCollectDateInt = long.Parse(startCollectDate.ToString("yyyyMMddHHmm"));
+                var endCollectDateInt = long.Parse(endCollectDate.ToString("yyyyMMddHHmm"));
                 _logger.LogInformation($"-----startCollectDate:{startCollectDate.Year},{startCollectDate.Month},{startCollectDate.Day}");
                 _logger.LogInformation($"-----endCollectDate:{endCollectDate.Year},{endCollectDate.Month},{endCollectDate.Day}");
                 //获取已落库数据数据
@@ -134,12 +133,38 @@ public class TodayMatchesCollectJob : IJob
                 #region 采集未来赛程
 
                 _logger.LogInformation("-----开始采集未来比赛");
+                // 采集范围内、尚未落库的赛程，取自联赛当前赛季(赛季文件的第一项)的赛果文件：
+                // 杯赛 c{id}.js，联赛 s{id}.js；赛程行为 [比赛ID,联赛ID,状态,'开赛时间',主队ID,客队ID,'比分',...]
+                var fixtures = new List<(Sections Section, List<string> Row, long StartDate)>();
+                foreach (var section in await _sectionsRepository.GetListAsync(x => x.IsCollect == true && x.Status == Status.Enable))
+                {
+                    var id = section.Code.Replace(codePre, "");
+                    var season = _regexHelper.GetMaches(_htmlHelper.GetHtmlString($"https://info.nowscore.com/jsData/LeagueSeason/sea{id}.js"), @"'(?<text>[\d\-_]+?)'");
+                    var html = _htmlHelper.GetHtmlString($"https://info.nowscore.com/jsData/matchResult/{season}/c{id}.js", Encoding.UTF8);
+                    if (string.IsNullOrEmpty(html))
+                        html = _htmlHelper.GetHtmlString($"https://info.nowscore.com/jsData/matchResult/{season}/s{id}.js", Encoding.UTF8);
+                    var rows = _regexHelper.GetMachesList(html, @"\[(?<id>\d+),\d+,(?<state>-?\d+),'(?<time>[^']+)',(?<home>\d+),(?<away>\d+),'(?<score>[^']*)'",
+                        new List<string> { "id", "state", "time", "home", "away", "score" });
+                    foreach (var row in rows)
+                    {
+                        var startDate = long.Parse(DateTime.Parse(row[2]).ToString("yyyyMMddHHmm"));
+                        if (startDate >= startCollectDateInt && startDate <= endCollectDateInt && !collectedMaches.Contains(row[0]))
+                            fixtures.Add((section, row, startDate));
+                    }
+                }
+                foreach (var fixture in fixtures.Where(x => x.Row[1] == "0"))
+                    await CollectOneMatch(fixture.Section, fixture.Row, fixture.StartDate, MatcheStatus.未开赛, 0, 0);
 
                 #endregion
 
                 #region 采集完赛赛程
 
                 _logger.LogInformation("-----开始采集完赛比赛");
+                foreach (var fixture in fixtures.Where(x => x.Row[1] == "-1"))
+                {
+                    var score = fixture.Row[5].Split('-');
+                    await CollectOneMatch(fixture.Section, fixture.Row, fixture.StartDate, MatcheStatus.完场, decimal.Parse(score[0]), decimal.Parse(score[1]));
+                }
 
                 #endregion
             }
@@ -148,6 +173,19 @@ public class TodayMatchesCollectJob : IJob
         {
             _logger.LogError(e, "-----近期赛事采集异常！");
         }
+    }
+
+    /// <summary>
+    /// 落库一场赛程：未落库的球队先按ID采集，球队采集不到时不落库
+    /// </summary>
+    private async Task CollectOneMatch(Sections section, List<string> row, long startDate, MatcheStatus status, decimal homeTeamScore, decimal visitingTeamScore)
+    {
+        var homeTeam = await _teamsRepository.FirstOrDefaultAsync(x => x.Code == codePreFootball + row[3]) ?? await CollectOneTeam(0, row[3], footballId);
+        var visitingTeam = await _teamsRepository.FirstOrDefaultAsync(x => x.Code == codePreFootball + row[4]) ?? await CollectOneTeam(0, row[4], footballId);
+        if (homeTeam == null || visitingTeam == null)
+            return;
+        var match = await _matchesManager.CreateAsync(section, homeTeam.Id, visitingTeam.Id, codePre + row[0], startDate, status, homeTeamScore, visitingTeamScore);
+        await _matchesRepository.InsertAsync(match, true);
     }
 
     /// <summary>

@@ -301,7 +301,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     {
                         // CodePre is removed from the region code to get the site's sid; section
                         // codes get it added back, so stored codes keep the prefix.
-                        var url = $"https://m.nowscore.com/info/SclassList.aspx?sid={region.Code.Replace(args.CodePre, "")}";
+                        var url = $"https://m.nowscore.com/info/SclassList.aspx?sid={(args.CodePre == "" ? region.Code : region.Code.Replace(args.CodePre, ""))}";
                         // Sixty second timeout per region page; an empty page skips that region
                         // only.
                         var html = _htmlHelper.GetHtmlString(url, Encoding.UTF8, 60 * 1000);
