@@ -271,7 +271,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     var startDataArr = startDate.Split(',');
                     if (startDataArr.Length != 6)
                     {
-                        break;
+                        continue;
                     }
 
                     var yearStr = startDataArr[0];
@@ -608,7 +608,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                                dVisitingTeamHalfScore, currentMatch.HomeTeamOvertimeScore, currentMatch.VisitingTeamOvertimeScore, iHomeTeamRedCard, iVisitingTeamRedCard, iHomeTeamYellowCard, iVisitingTeamYellowCard,
                                homeTeamRank.ToString(), visitingTeamRank.ToString(), currentMatch.IsWalking, dInitialIndex, kickOff, homeTeamCornerKick, visitingTeamCornerKick, penalty,
                                winingTeam, string.Empty, sizesBall, currentMatch.Status, currentMatch.RoundId, currentMatch.MoreInfo);
-
+                        matchStatus = currentMatch.Status;
                         needUpdate = true;
                         break;
 
@@ -621,7 +621,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     currentMatch = await _matchesManager.UpdateAsync(currentMatch, null, currentMatch.Code, startDateInt, dHomeTeamScore, dVisitingTeamScore, dHomeTeamHalfScore,
                                 dVisitingTeamHalfScore, currentMatch.HomeTeamOvertimeScore, currentMatch.VisitingTeamOvertimeScore, iHomeTeamRedCard, iVisitingTeamRedCard, iHomeTeamYellowCard, iVisitingTeamYellowCard,
                                 homeTeamRank.ToString(), visitingTeamRank.ToString(), currentMatch.IsWalking, dInitialIndex, kickOff, homeTeamCornerKick, visitingTeamCornerKick, penalty,
-                                winingTeam, string.Empty, sizesBall, MatcheStatus.未开赛, currentMatch.RoundId, currentMatch.MoreInfo);
+                                winingTeam, string.Empty, sizesBall, matchStatus, currentMatch.RoundId, currentMatch.MoreInfo);
                     currentMatch = await _matchesRepository.UpdateAsync(currentMatch, true);
                 }
 

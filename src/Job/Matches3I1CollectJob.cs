@@ -295,13 +295,13 @@ public class Matches3I1CollectJob : IJob
                         // There is at most one stored row per match, company and type. A later run
                         // replaces its Data with the full new list and does not merge it.
                         MatchDatas? mathData = await _matchDatasRepository.FirstOrDefaultAsync(x =>
-                            x.MatchId == match.Id && x.CompanyId == company.Id && x.Type == type);
+                            x.MatchId == match.Id && x.CompanyId == company.CompanyId.Value && x.Type == type);
                         if (mathData == null)
                         {
                             _logger.LogInformation("-----mathData == null");
                             //新增
                             mathData = await _matchDatasManager.CreateAsync(match.SiteId, channelId, match.Id,
-                                company.Id, sourceSiteId, type, list.ToJsonStr());
+                                company.CompanyId.Value, sourceSiteId, type, list.ToJsonStr());
                             // Saving at once lets a later lookup for the same key in this run find
                             // the new row instead of inserting it again.
                             mathData = await _matchDatasRepository.InsertAsync(mathData, true);

@@ -147,6 +147,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             try
             {
                 _logger.LogInformation("-----近期赛事采集开始！");
+                await MatchesGuoGuanSpider();
                 _logger.LogInformation("-----近期赛事采集结束！");
             }
             catch (Exception e)

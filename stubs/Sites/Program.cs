@@ -5,7 +5,8 @@
 //   - PATH empty or ending in "/" means PATH + "index.html";
 //   - QUERY keeps the pairs that identify a page, sorted by name (ordinal, ignoring case) and joined with '&' as name=value,
 //     dropping cache-busters: a bare value without '=' (bf.js?1712345678) and the names _, t, v, r, ts, version, timestamp,
-//     rnd, random (any case); the characters \ / : * ? " < > | in a value become '_';
+//     rnd, random, date (any case; a dated listing such as JingCaiHunhe.aspx?date=… is one sample page); the characters
+//     \ / : * ? " < > | in a value become '_';
 //   - no pair left means no '@' part.
 // e.g. https://info.nowscore.com/jsData/infoHeader.js         -> pages/info.nowscore.com/jsData/infoHeader.js
 //      https://m.nowscore.com/info/SclassList.aspx?sid=1      -> pages/m.nowscore.com/info/SclassList.aspx@sid=1
@@ -23,7 +24,7 @@ namespace Sites
     public static class SitesServer
     {
         private static readonly HashSet<string> CacheBusters = new(StringComparer.OrdinalIgnoreCase)
-            { "_", "t", "v", "r", "ts", "version", "timestamp", "rnd", "random" };
+            { "_", "t", "v", "r", "ts", "version", "timestamp", "rnd", "random", "date" };
 
         private static readonly Dictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase)
         {

@@ -43,6 +43,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             }
             var jobHost = new JobHost();
             jobHost.Host = await Program.BuildHostAsync(Array.Empty<string>(), b => b.Configuration["ConnectionStrings:Default"] = $"Data Source={jobHost._dbPath};Pooling=false");
+            // Quartz keeps its log provider in a static: point it at this host's, not a disposed earlier host's.
+            Quartz.Logging.LogContext.SetCurrentLogProvider(jobHost.Host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>());
             return jobHost;
         }
 

@@ -128,7 +128,7 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
     }
 
     /// <summary>
-    /// 赛事；StartDate 为 yyyyMMddHHmm 数字，Result 为 [玩法编码, 标记] 对的 JSON 列表
+    /// 赛事；StartDate 为 yyyyMMddHHmm 数字，Result 为 [玩法编码, 标记] 对的 JSON 列表；排名为空串而非 null（MatchCurrentCollectJob 对其 ToString）
     /// </summary>
     public class Matches : FullAuditedAggregateRoot<Guid>, IMultiTenant
     {
@@ -154,8 +154,8 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
         public virtual int VisitingTeamRedCard { get; internal set; }
         public virtual int HomeTeamYellowCard { get; internal set; }
         public virtual int VisitingTeamYellowCard { get; internal set; }
-        public virtual string HomeTeamRank { get; internal set; }
-        public virtual string VisitingTeamRank { get; internal set; }
+        public virtual string HomeTeamRank { get; internal set; } = "";
+        public virtual string VisitingTeamRank { get; internal set; } = "";
         public virtual bool IsWalking { get; internal set; }
         public virtual decimal InitialIndex { get; internal set; }
         public virtual int KickOff { get; internal set; }
