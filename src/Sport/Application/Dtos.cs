@@ -222,8 +222,21 @@ namespace QuaviNia.XTime.SportAnalyse.Sport.Admin.Dtos
     public class CalculationRightCountResultDto
     {
         public int TotalMatchCount { get; set; }
+        public int PickCount { get; set; }
         public int RightCount { get; set; }
         public decimal RightTotalProportion { get; set; }
+        public List<CalculationRightCountItemDto> Items { get; set; } = new();
+    }
+
+    /// <summary>
+    /// 每场明细：推荐及判定（1 中、0 不中、-1 无推荐）
+    /// </summary>
+    public class CalculationRightCountItemDto
+    {
+        public Guid MatchId { get; set; }
+        public string Code { get; set; }
+        public string Pick { get; set; }
+        public int Verdict { get; set; }
     }
 }
 
