@@ -19,9 +19,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         /// <summary>1X2 odds 100 and 10 minutes before kick-off: R = home rises (pick 胜), W = away rises (pick 负), F = flat (no pick), O = only before the window.</summary>
         private static string Odds(DateTime kick, char pick)
         {
-            string Row(int before, string home, string away) => $"[\"0\",\"{home}\",\"3.20\",\"{away}\",\"{kick.AddMinutes(-before):MM-dd}\",\"{kick.AddMinutes(-before):HH:mm}\"]";
-            return pick == 'O' ? $"[{Row(300, "2.00", "3.50")}]"
-                : $"[{Row(10, pick == 'R' ? "1.60" : pick == 'W' ? "2.60" : "2.00", pick == 'W' ? "2.60" : "3.50")},{Row(100, "2.00", "3.50")}]";
+            string Row(int before, string odds) => $"[\"0\",{odds},\"{kick.AddMinutes(-before):MM-dd}\",\"{kick.AddMinutes(-before):HH:mm}\"]";
+            const string first = "\"2.00\",\"3.20\",\"3.50\"";
+            return pick == 'O' ? $"[{Row(300, first)}]"
+                : $"[{Row(10, pick == 'R' ? "\"1.60\",\"3.20\",\"3.50\"" : pick == 'W' ? "\"2.60\",\"3.60\",\"2.30\"" : first)},{Row(100, first)}]";
         }
 
         private static Task<Companies> CompanyAsync(JobHost host, string title) => host.InScopeAsync(async sp =>
@@ -67,7 +68,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             var configs = (await host.ListAsync<SectionConfigs>()).ToDictionary(x => x.Id);
             var result = JsonHelper.Deserialize<CalculationRightCountResultDto>(configs[europa.Id].TestResult);
             Assert.Equal((0.5m, 3, 2, 1), (configs[europa.Id].RightTotalProportion, result.TotalMatchCount, result.PickCount, result.RightCount));
-            Assert.Equal(new[] { 1, 0, -1 }, result.Items.OrderBy(x => x.Code).Select(x => x.Verdict));
+            Assert.Equal(new[] { ("胜", 1), ("负", 0), (null, -1) }, result.Items.OrderBy(x => x.Code).Select(x => (x.Pick, x.Verdict)));
             Assert.Equal((0m, 1), (configs[upper.Id].RightTotalProportion, JsonHelper.Deserialize<CalculationRightCountResultDto>(configs[upper.Id].TestResult).PickCount));
             Assert.Equal("old", configs[outside.Id].TestResult);
         }
