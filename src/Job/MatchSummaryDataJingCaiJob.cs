@@ -120,10 +120,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // Every later repository call runs against this fixed tenant.
                 _currentTenant.Change(tenantId, null);
 
-                // The unit of work is opened with the requires-new flag and disposed straight away
-                // with nothing inside it.
+                // The unit of work is opened with the requires-new flag around the analysis.
                 using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(),true))
                 {
+                    await MatchSummaryDataAnalyse();
                 }
 
                 _logger.LogInformation("-----竞彩赛事采集结束！");

@@ -246,8 +246,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     DateTime.TryParseExact(match.StartDate.ToString(), format, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out startTime);
 
                     // A config is handled only once its DealTime has passed. Minute means N
-                    // minutes before kickoff, and Time means a clock time today. The Time branch
-                    // reads StartTime.Value, not DealTime.Value.
+                    // minutes before kickoff, and Time means a clock time today.
                     switch (config.DealTime.Type)
                     {
                         case SectionConfigTimeType.Minute:
@@ -270,7 +269,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                             DateTime dealTime=DateTime.MaxValue;
                             // If parsing fails, TryParseExact sets dealTime to MinValue, so the
                             // check below passes.
-                            DateTime.TryParseExact(DateTime.Now.ToString("yyyy-MM-dd") + " " + config.StartTime.Value, "yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dealTime);
+                            DateTime.TryParseExact(DateTime.Now.ToString("yyyy-MM-dd") + " " + config.DealTime.Value, "yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dealTime);
                             if (dealTime > DateTime.Now)
                             {
                                 continue;

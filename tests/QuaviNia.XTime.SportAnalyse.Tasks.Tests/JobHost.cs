@@ -43,6 +43,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             }
             var jobHost = new JobHost();
             jobHost.Host = await Program.BuildHostAsync(Array.Empty<string>(), b => b.Configuration["ConnectionStrings:Default"] = $"Data Source={jobHost._dbPath};Pooling=false");
+            Quartz.Logging.LogContext.SetCurrentLogProvider(jobHost.Host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>()); // Quartz keeps the first host's (disposed) factory otherwise
             return jobHost;
         }
 
