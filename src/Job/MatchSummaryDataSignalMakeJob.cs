@@ -90,9 +90,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     // remaining ids are not processed.
                     break;
                 }
-                // The result is refreshed first, and the returned entity is what the summary
-                // builders get, so summaries reflect the updated result.
+                // The result is reset and saved first (a match without odds gets no other write),
+                // and the returned entity is what the summary builders get.
                 currentMatch = await _matchesManager.UpdateResultAsync(currentMatch, "[]");
+                await _matchesRepository.UpdateAsync(currentMatch, true);
                 await _makeMatchSummaryData.MatchSummaryDataLinChang(currentMatch);
                 await _makeMatchSummaryData.MatchSummaryDataMultyLinChang(currentMatch, playTypes);
             }

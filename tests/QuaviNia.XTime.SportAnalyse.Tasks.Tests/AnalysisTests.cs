@@ -109,11 +109,15 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         {
             await using var host = await JobHost.CreateAsync();
             var (_, withOdds, without) = await SeedOddsAsync(host);
-            await host.InScopeAsync(sp => sp.GetRequiredService<IMatchesAdminAppService>().UpdateAsync(withOdds.Id, new MatcheResultUpdateRequestDto { Result = new() { new() { 99, 1 } } }));
+            foreach (var id in new[] { withOdds.Id, without.Id })
+            {
+                await host.InScopeAsync(sp => sp.GetRequiredService<IMatchesAdminAppService>().UpdateAsync(id, new MatcheResultUpdateRequestDto { Result = new() { new() { 99, 1 } } }));
+            }
 
             await host.RunJobAsync<MatchSummaryDataSignalMakeJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"MatchIds\":[\"{withOdds.Id}\",\"{without.Id}\"]}}");
 
-            Assert.Equal("1:0,2:0,3:0", Pairs(await host.ListAsync<Matches>(), withOdds.Id));
+            var matches = await host.ListAsync<Matches>();
+            Assert.Equal(("1:0,2:0,3:0", ""), (Pairs(matches, withOdds.Id), Pairs(matches, without.Id)));
             Assert.Equal(3, (await host.ListAsync<MatchSummaryDatas>()).Count);
             Assert.Equal(3, (await host.ListAsync<MatchSummaryDataMulty>()).Count);
         }
