@@ -12,7 +12,7 @@
 //      https://m.nowscore.com/info/SclassList.aspx?sid=1      -> pages/m.nowscore.com/info/SclassList.aspx@sid=1
 //      https://live.nowscore.com/odds/3in1Odds.aspx?id=9&companyid=3 -> pages/live.nowscore.com/odds/3in1Odds.aspx@companyid=3&id=9
 // Content type comes from PATH's extension (.aspx/.htm/.html text/html, .js application/javascript, .png image/png, ...);
-// text is sent as UTF-8, with each {{day+N}} / {{day-N}} in it served as today plus N days (yyyy-MM-dd), so that sample
+// text is sent as UTF-8, with each {{day+N}} / {{day-N}} in it served as today plus N days (yyyy-MM-dd, or the format after a colon: {{day+0:MM-dd}}), so that sample
 // fixtures stay inside the jobs' date windows. A page that does not exist is a 404.
 using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Builder;
@@ -74,8 +74,8 @@ namespace Sites
             var type = Types.GetValueOrDefault(Path.GetExtension(hostAndPath), "text/plain");
             context.Response.ContentType = type.StartsWith("image/") ? type : type + "; charset=utf-8";
             if (type.StartsWith("image/")) await context.Response.SendFileAsync(file);
-            else await context.Response.WriteAsync(System.Text.RegularExpressions.Regex.Replace(await File.ReadAllTextAsync(file), @"\{\{day([+-]\d+)\}\}",
-                m => DateTime.Today.AddDays(int.Parse(m.Groups[1].Value)).ToString("yyyy-MM-dd")));
+            else await context.Response.WriteAsync(System.Text.RegularExpressions.Regex.Replace(await File.ReadAllTextAsync(file), @"\{\{day([+-]\d+)(?::([^}]+))?\}\}",
+                m => DateTime.Today.AddDays(int.Parse(m.Groups[1].Value)).ToString(m.Groups[2].Success ? m.Groups[2].Value : "yyyy-MM-dd")));
         }
 
         private static string DefaultPagesRoot()

@@ -15,13 +15,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
     /// Football analysis jobs (issue 5) and the rules they rest on: the odds window, the analysis, the pick and its verdict, the
     /// Result merge. Odds and pages use ids 2000-2999.
     /// </summary>
-    public class AnalysisTests : IDisposable
+    public class AnalysisTests
     {
         private static readonly Guid NowScore = Guid.Parse("01a6fb59-f010-49df-8fbf-b0d46cbd3d70");
         private static readonly Guid CompanyA = Guid.Parse("00000000-0000-0000-0000-000000002001");
         private static readonly Guid CompanyB = Guid.Parse("00000000-0000-0000-0000-000000002002");
-        private static readonly string Odds = Path.Combine(PagesRoot(), "live.nowscore.com", "odds");
-        private readonly List<string> _pages = new();
 
         private static string Config(string type, string deal, string start, string end)
             => $"{{\"DealTime\":{{\"Type\":{type},\"Value\":\"{deal}\"}},\"StartTime\":{{\"Type\":{type},\"Value\":\"{start}\"}},\"EndTime\":{{\"Type\":{type},\"Value\":\"{end}\"}}}}";
@@ -153,14 +151,6 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             Assert.Equal(1, Assert.Single(await host.ListAsync<MatchSummaryDataMulty>()).Result);
         }
 
-        /// <summary>Copies the 2001 sample page for a match id, with its rows dated today (the jobs read today's rows).</summary>
-        private void TodayPage(string matchId)
-        {
-            var page = Path.Combine(Odds, $"3in1Odds.aspx@companyid=2&id={matchId}");
-            File.WriteAllText(page, File.ReadAllText(Path.Combine(Odds, "3in1Odds.aspx@companyid=2&id=2001")).Replace("01-01", DateTime.Now.ToString("MM-dd")));
-            _pages.Add(page);
-        }
-
         /// <summary>A match with today's page and one without (its page is missing), configs of company A (page companyid 2).</summary>
         private static async Task<Matches> SeedPageMatchAsync(JobHost host, string code, DateTime kickOff, PlayType[] types, string config)
         {
@@ -182,10 +172,9 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         [Fact]
         public async Task LinChangi_job_reads_the_company_page_inside_the_config_window()
         {
-            TodayPage("2901");
             await using var host = await JobHost.CreateAsync();
             // DealTime 00:00 has passed, StartTime 23:58 has not: the Time branch must gate on DealTime.
-            var match = await SeedPageMatchAsync(host, "2901", DateTime.Now.AddMinutes(30), new[] { PlayType.LinChangRangQiu, PlayType.LinChangJinQiu, PlayType.LinChangShengPingFu }, Config("2", "00:00", "23:58", "23:59"));
+            var match = await SeedPageMatchAsync(host, "2001", DateTime.Now.AddMinutes(30), new[] { PlayType.LinChangRangQiu, PlayType.LinChangJinQiu, PlayType.LinChangShengPingFu }, Config("2", "00:00", "23:58", "23:59"));
 
             await host.RunJobAsync<MatchSummaryDataLinChangiJob>();
 
@@ -198,9 +187,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         [Fact]
         public async Task JingCaiJieBao_job_compares_the_first_and_the_last_odds_of_today_until_16()
         {
-            TodayPage("2903");
             await using var host = await JobHost.CreateAsync();
-            var match = await SeedPageMatchAsync(host, "2903", DateTime.Today.AddHours(12), new[] { PlayType.ChangRangQiu, PlayType.ChangShengPingFu }, "");
+            var match = await SeedPageMatchAsync(host, "2001", DateTime.Today.AddHours(12), new[] { PlayType.ChangRangQiu, PlayType.ChangShengPingFu }, "");
 
             await host.RunJobAsync<MatchSummaryDataJingCaiJieBaoJob>();
 
@@ -301,15 +289,6 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             });
             Assert.Equal(("[[1,0],[2,1],[3,-1]]", "[[3,1]]"), (JsonHelper.SerializeObject(results.merged), JsonHelper.SerializeObject(results.replaced)));
             Assert.Equal("[[3,1]]", (await host.ListAsync<Matches>()).Single().Result);
-        }
-
-        public void Dispose() => _pages.ForEach(File.Delete);
-
-        private static string PagesRoot()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "Sites", "pages"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "stubs", "Sites", "pages");
         }
 
         private sealed class Logs : ILoggerProvider, ILogger
