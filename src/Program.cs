@@ -58,9 +58,9 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
                 foreach (var task in tasks)
                 {
                     var jobType = typeof(Program).Assembly.GetType(task.JobType);
-                    if (jobType == null || !typeof(IJob).IsAssignableFrom(jobType))
+                    if (jobType == null || !typeof(IJob).IsAssignableFrom(jobType) || !CronExpression.IsValidExpression(task.Cron))
                     {
-                        logger.LogWarning($"-----任务{task.Id}的类型{task.JobType}不存在，未调度");
+                        logger.LogWarning($"-----任务{task.Id}的类型{task.JobType}或Cron {task.Cron}无效，未调度");
                         continue;
                     }
                     var job = JobBuilder.Create(jobType)

@@ -563,7 +563,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                         {
                             needUpdateRedis = true;
                             // The snapshot copies the stored match as it stands when this branch
-                            // runs; the feed values are not written into it.
+                            // runs; its scores are taken from the saved match before the checks.
                             matchDto = new MatchesDto
                             {
                                 ChannelId = currentMatch.ChannelId,
@@ -629,6 +629,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 {
                     // The matchDto is only built in the 完场 branch, and needUpdateRedis is only set
                     // there, so it is non-null here.
+                    matchDto.HomeTeamScore = currentMatch.HomeTeamScore;
+                    matchDto.VisitingTeamScore = currentMatch.VisitingTeamScore;
                     await _matchSummaryDatasAdminAppService.CheckResult(matchDto);
                     await _matchSummaryDataMultyAdminAppService.CheckResult(matchDto);
                 }

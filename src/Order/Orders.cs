@@ -58,16 +58,6 @@ namespace QuaviNia.XTime.SportAnalyse.Order
             DistributionStatus = OrderDistributionStatus.NoDistribution;
         }
 
-        /// <summary>
-        /// 支付成功：记录支付配置、微信交易号与支付时间
-        /// </summary>
-        public void SetPaid(Guid paymentId, string transactionId, DateTime payDate)
-        {
-            PaymentId = paymentId;
-            TransactionId = transactionId;
-            PayDate = payDate;
-        }
-
         public void SetStatus(OrderStatus status) => Status = status;
 
         public void SetDistributionStatus(OrderDistributionStatus status) => DistributionStatus = status;

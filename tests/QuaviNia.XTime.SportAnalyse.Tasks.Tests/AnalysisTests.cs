@@ -27,8 +27,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         private static List<string> Row(DateTime t, string a, string line, string b) => new() { "", a, line, b, t.ToString("MM-dd"), t.ToString("HH:mm"), "" };
 
         /// <summary>Section with Asian/FootballLet/EuropeOdds configs (EuropeOdds for two companies), a match kicking off in 30
-        /// minutes with odds of both collection jobs (E/P under the source-site company, ShengPingFu under the system company), and a
-        /// match without odds.</summary>
+        /// minutes with odds of both collection jobs (E/P of the 3-in-1 job, ShengPingFu of the finished-match job), and a match
+        /// without odds.</summary>
         private static async Task<(Sections Section, Matches WithOdds, Matches Without)> SeedOddsAsync(JobHost host)
         {
             var section = await Seed.SectionAsync(host, "ns2000");
@@ -38,8 +38,6 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             var t = new[] { 300, 200, 100, 10 }.Select(m => kickOff.AddMinutes(-m)).ToArray();
             await host.InScopeAsync(async sp =>
             {
-                var source = await sp.GetRequiredService<SourceSiteCompaniesManager>().CreateAsync(NowScore, Seed.FootballId, PlayType.None, "A", "nsf3I12001", "", "", "", CompanyA, Status.Enable, 0, true);
-                await sp.GetRequiredService<ISourceSiteCompaniesRepository>().InsertAsync(source, true);
                 var config = Config("1", "60", "240", "0");
                 foreach (var (type, company) in new[] { (PlayType.Asian, CompanyA), (PlayType.FootballLet, CompanyA), (PlayType.EuropeOdds, CompanyA), (PlayType.EuropeOdds, CompanyB) })
                 {
@@ -48,8 +46,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
                 var odds = new (PlayType, Guid, List<List<string>>)[]
                 {
                     // newest first; the 300-minute row is outside the window
-                    (PlayType.E, source.Id, new() { Row(t[3], "0.80", "0.5", "1.05"), Row(t[2], "0.90", "0.5", "0.95"), Row(t[1], "0.95", "0.5", "0.90"), Row(t[0], "0.50", "0.5", "1.50") }),
-                    (PlayType.P, source.Id, new() { Row(t[3], "1.00", "2.5", "0.85"), Row(t[1], "0.90", "2.5", "0.95") }),
+                    (PlayType.E, CompanyA, new() { Row(t[3], "0.80", "0.5", "1.05"), Row(t[2], "0.90", "0.5", "0.95"), Row(t[1], "0.95", "0.5", "0.90"), Row(t[0], "0.50", "0.5", "1.50") }),
+                    (PlayType.P, CompanyA, new() { Row(t[3], "1.00", "2.5", "0.85"), Row(t[1], "0.90", "2.5", "0.95") }),
                     (PlayType.ShengPingFu, CompanyA, new() { Row(t[3], "1.90", "3.30", "4.00"), Row(t[1], "2.10", "3.20", "3.50") }),
                     (PlayType.ShengPingFu, CompanyB, new() { Row(t[3], "2.00", "3.25", "3.70"), Row(t[1], "2.10", "3.20", "3.50") })
                 };
@@ -218,10 +216,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         public static TheoryData<PlayType, string, int, int, int> Verdicts => new()
         {
             { PlayType.Asian, "{\"R\":\"0.5\",\"D\":[[\"胜\",\"0.9\",1,0,0],[\"负\",\"0.9\",0,0,0]]}", 2, 1, 1 },
-            { PlayType.Asian, "{\"R\":\"0.5\",\"D\":[[\"胜\",\"0.9\",1,0,0],[\"负\",\"0.9\",0,0,0]]}", 1, 1, 0 },
             { PlayType.LinChangRangQiu, "{\"R\":\"-0.5/1\",\"D\":[[\"胜\",\"0.9\",0,0,0],[\"负\",\"0.9\",1,0,0]]}", 0, 1, 1 },
             { PlayType.ChangRangQiu, "{\"R\":\"-0/0.5\",\"D\":[[\"胜\",\"0.9\",1,0,0],[\"负\",\"0.9\",0,0,0]]}", 0, 0, 1 },
-            { PlayType.Asian, "{\"R\":\"半球\",\"D\":[[\"胜\",\"0.9\",1,0,0],[\"负\",\"0.9\",0,0,0]]}", 2, 1, -1 },
+            { PlayType.Asian, "{\"R\":\"受半球/一球\",\"D\":[[\"胜\",\"0.9\",0,0,0],[\"负\",\"0.9\",1,0,0]]}", 1, 1, 0 },
+            { PlayType.Asian, "{\"R\":\"两个\",\"D\":[[\"胜\",\"0.9\",1,0,0],[\"负\",\"0.9\",0,0,0]]}", 2, 1, -1 },
             { PlayType.FootballLet, "{\"R\":\"2.5\",\"D\":[[\"大\",\"0.9\",1,0,0],[\"小\",\"0.9\",0,0,0]]}", 2, 1, 1 },
             { PlayType.LinChangJinQiu, "{\"R\":\"2.5\",\"D\":[[\"0.9\",0,0,0],[\"0.9\",1,0,0]]}", 2, 1, 0 },
             { PlayType.LinChangJinQiu, "{\"R\":\"3\",\"D\":[[\"0.9\",1,0,0],[\"0.9\",0,0,0]]}", 2, 1, 0 },

@@ -3,6 +3,7 @@ using QuaviNia.XTime.SportAnalyse.Enum;
 using QuaviNia.XTime.SportAnalyse.EntityFrameworkCore;
 using QuaviNia.XTime.SportAnalyse.Helper;
 using QuaviNia.XTime.SportAnalyse.Sport;
+using QuaviNia.XTime.SportAnalyse.Sport.Admin.Dtos;
 using QuaviNia.XTime.SportAnalyse.Sport.Manager;
 using QuaviNia.XTime.SportAnalyse.Tasks.Job;
 using Xunit;
@@ -56,7 +57,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             foreach (var id in new[] { 1101, 1102, 1103, 1104 }) t[id] = await Team(host, "football" + id);
             var now = DateTime.Now;
             await Match(host, section, "football1001", Seed.Date(now.AddHours(1)), MatcheStatus.未开赛, t[1101], t[1102]);
-            await Match(host, section, "football1002", Seed.Date(now.AddHours(-2)), MatcheStatus.上半场, t[1103], t[1104]);
+            var finished = await Match(host, section, "football1002", Seed.Date(now.AddHours(-2)), MatcheStatus.上半场, t[1103], t[1104]);
+            // a 胜 pick, to be judged on the feed's final 2:1 (the stored score is still 0:0)
+            await host.InScopeAsync(sp => sp.GetRequiredService<IMatchSummaryDatasAdminAppService>().UpdateAsync(finished.Id, PlayType.EuropeOdds,
+                new MatchSummaryDatasUpdateRequestDto { Data = "[[\"胜\",\"2\",1,0,1],[\"平\",\"3\",0,0,0],[\"负\",\"4\",0,0,0]]" }));
             await Match(host, section, "football1003", Seed.Date(now.AddHours(-1)), MatcheStatus.上半场, t[1103], t[1104]);
             await Match(host, section, "football1004", Seed.Date(now.AddMinutes(-10)), MatcheStatus.上半场, t[1101], t[1102]);
             await Match(host, section, "football1006", Seed.Date(now.AddMinutes(-50)), MatcheStatus.上半场, t[1103], t[1104]);
@@ -70,6 +74,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             // bf.js: kick-off taken from the feed, mapped status kept (1 上半场, -1 完场), 2 中场 keeps the stored status
             Assert.Equal((MatcheStatus.上半场, 1m, 0m, 202503012000L), (m["football1001"].Status, m["football1001"].HomeTeamScore, m["football1001"].VisitingTeamScore, m["football1001"].StartDate));
             Assert.Equal((MatcheStatus.完场, 2m, 1m, 1m, 1m), (m["football1002"].Status, m["football1002"].HomeTeamScore, m["football1002"].VisitingTeamScore, m["football1002"].HomeTeamHalfScore, m["football1002"].VisitingTeamHalfScore));
+            Assert.Equal((1, "[[2,1]]"), ((await host.ListAsync<MatchSummaryDatas>()).Single().Result, m["football1002"].Result));
             Assert.Equal((MatcheStatus.上半场, 1m, 1m, 4, 5), (m["football1003"].Status, m["football1003"].HomeTeamScore, m["football1003"].VisitingTeamScore, m["football1003"].HomeTeamCornerKick, m["football1003"].GuestTeamCornerKick));
             Assert.Equal((MatcheStatus.上半场, 0m), (m["football1004"].Status, m["football1004"].HomeTeamScore)); // its date does not parse
             // GetLiveScore: the stale in-play and the late-starting match

@@ -1,3 +1,4 @@
+using QuaviNia.XTime.SportAnalyse.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using QuaviNia.XTime.Site.Application;
 using QuaviNia.XTime.Site.Enum.Pay;
@@ -141,9 +142,15 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             var wechat = new Payments(Guid.NewGuid(), PayType.WechatPay, "m1");
             var orders = new[] { ("a", wrong, OrderStatus.HaveWin), ("b", wrong, OrderStatus.Complete), ("c", right, OrderStatus.HaveWin), ("d", nextDay, OrderStatus.HaveWin), ("e", wrong, OrderStatus.HaveWin) }
                 .Select(x => Order(x.Item1, 12.34m, x.Item3, matchId: x.Item2.Id.ToString())).ToList();
-            orders.ForEach(x => x.SetPaid(wechat.Id, "wx" + x.No, DateTime.Now));
             var handled = new RefundOrders(Guid.NewGuid(), Seed.ChannelId, wechat.Id, orders[4].Id, "e", null, "退款", 1234, 1234, "wxe");
-            await host.SeedAsync([wechat, handled, .. orders]);
+            await host.InScopeAsync(async sp =>
+            {
+                var db = sp.GetRequiredService<SportAnalyseDbContext>();
+                db.AddRange([wechat, handled, .. orders]);
+                // paid through WeChat: the payment and transaction the refund copies
+                orders.ForEach(x => (db.Entry(x).Property(nameof(Orders.PaymentId)).CurrentValue, db.Entry(x).Property(nameof(Orders.TransactionId)).CurrentValue) = (wechat.Id, "wx" + x.No));
+                await db.SaveChangesAsync();
+            });
 
             await host.RunJobAsync<RefundMultyDataMatchOrderDealJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"SportId\":\"{Seed.FootballId}\",\"Date\":\"2026-12-10\"}}");
 

@@ -26,7 +26,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
         /// 篮球临场让球分析：盘口变了只记末条赔率，否则主、客各记上涨标记和等级
         /// </summary>
         public Task MatchSummaryDataTiTan007BasketBallLinChangRangQiu(Matches match, string matchCodePre, string codePre) =>
-            BasketBallLinChang(match, matchCodePre, codePre, "AsianOdds_n", 3, (first, last) => new PlayType5DataDto
+            BasketBallLinChang(match, matchCodePre, codePre, "AsianOdds_n", PlayType.Asian, (first, last) => new PlayType5DataDto
             {
                 R = last.Line,
                 D = BasketBallSides(first, last, first.Line != last.Line, "胜", "负")
@@ -36,7 +36,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
         /// 篮球临场进球（大小分）分析：同让球，行内不带标签
         /// </summary>
         public Task MatchSummaryDataTiTan007BasketBallLinChangJinQiu(Matches match, string matchCodePre, string codePre) =>
-            BasketBallLinChang(match, matchCodePre, codePre, "OverDown_n", 1, (first, last) => new PlayType5DataDto
+            BasketBallLinChang(match, matchCodePre, codePre, "OverDown_n", PlayType.FootballLet, (first, last) => new PlayType5DataDto
             {
                 R = last.Line,
                 D = BasketBallSides(first, last, first.Line != last.Line)
@@ -46,7 +46,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
         /// 篮球临场胜负分析：[["胜", 赔率, 标记, 0, 等级], ["负", ...]]
         /// </summary>
         public Task MatchSummaryDataTiTan007BasketBallLinChangShengFu(Matches match, string matchCodePre, string codePre) =>
-            BasketBallLinChang(match, matchCodePre, codePre, "1x2_n", 2, (first, last) => BasketBallSides(first, last, false, "胜", "负"));
+            BasketBallLinChang(match, matchCodePre, codePre, "1x2_n", PlayType.EuropeOdds, (first, last) => BasketBallSides(first, last, false, "胜", "负"));
 
         private record BasketBallOdds(decimal Home, string Line, decimal Away, DateTime Time)
         {
@@ -54,7 +54,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
             public decimal PayoutRate => 1 / (1 / Home + 1 / Away);
         }
 
-        private async Task BasketBallLinChang(Matches match, string matchCodePre, string codePre, string page, int playType,
+        private async Task BasketBallLinChang(Matches match, string matchCodePre, string codePre, string page, PlayType playType,
             Func<BasketBallOdds, BasketBallOdds, object> build)
         {
             var sectionConfigs = await Get<ISectionConfigsRepository>().GetListAsync(x => x.SectionId == match.SectionId);
@@ -75,7 +75,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
                         Get<ILogger<MakeMatchSummaryData>>().LogInformation($"-----{url} 时间窗口内无赔率");
                         continue;
                     }
-                    await Get<IMatchSummaryDatasAdminAppService>().UpdateAsync(match.Id, (PlayType)playType, new MatchSummaryDatasUpdateRequestDto
+                    await Get<IMatchSummaryDatasAdminAppService>().UpdateAsync(match.Id, playType, new MatchSummaryDatasUpdateRequestDto
                     {
                         ConfidenceIndex = 0,
                         Data = build(first, last),
@@ -85,7 +85,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
                     await Get<IMatchesAdminAppService>().UpdateAsync(match.Id, new MatcheResultUpdateRequestDto
                     {
                         IsAdditional = true,
-                        Result = new List<List<int>> { new() { playType, 0 } }
+                        Result = new List<List<int>> { new() { (int)playType, 0 } }
                     });
                 }
             }
@@ -97,7 +97,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
         private static (DateTime Start, DateTime End)? BasketBallWindow(SectionConfigsConfig config, long startDate, DateTime now)
         {
             if (config?.DealTime == null || config.StartTime == null || config.EndTime == null) return null;
-            DateTime.TryParseExact(startDate.ToString(), "yyyyMMddHHmm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var kickOff);
+            var kickOff = MatchSummaryAnalysis.KickOff(startDate);
             DateTime At(SectionConfigTimeItem item)
             {
                 if (item.Type == SectionConfigTimeType.Minute)
@@ -138,14 +138,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
             {
                 var change = lineMoved ? 0 : x.Last - x.First;
                 var row = labels.Skip(i).Take(1).Cast<object>().ToList();
-                row.AddRange(new object[] { x.Price.ToString(CultureInfo.InvariantCulture), change > 0 ? 1 : 0, 0, change > 0 ? BasketBallGrade(change) : 0 });
+                row.AddRange(new object[] { x.Price.ToString(CultureInfo.InvariantCulture), change > 0 ? 1 : 0, 0, change > 0 ? MatchSummaryAnalysis.Grade(change) : 0 });
                 return row;
             }).ToList();
         }
 
-        /// <summary>
-        /// 概率上涨的等级：不到 0.5 为 0，0.5 到 1 为 1，此后每满 1 加 1，4 及以上为 5
-        /// </summary>
-        private static int BasketBallGrade(decimal change) => change < 0.5m ? 0 : change < 1 ? 1 : Math.Min(5, (int)change + 1);
     }
 }

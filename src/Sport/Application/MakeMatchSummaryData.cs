@@ -74,8 +74,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
         }
 
         /// <summary>
-        /// 一个配置的分析：到了处理时间(DealTime)后，取该公司此玩法的赛事赔率在配置窗口内分析；未到时间或无赔率为 null。
-        /// Matches3I1CollectJob 以来源站点公司的 Id 记赔率，MatchCurrentDataCollectJob 以系统公司的 Id 记，两者都取
+        /// 一个配置的分析：到了处理时间(DealTime)后，取该公司此玩法的赛事赔率在配置窗口内分析；未到时间或无赔率为 null
         /// </summary>
         private async Task<PlayType5DataDto> LinChangDataAsync(Matches match, PlayType type, SectionConfigs config)
         {
@@ -86,9 +85,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
                 return null;
             }
             var oddsTypes = MatchSummaryAnalysis.OddsTypes(type);
-            var sourceCompanyIds = (await Get<ISourceSiteCompaniesRepository>().GetListAsync(x => x.CompanyId == config.CompanyId)).Select(x => x.Id).ToList();
-            var datas = await Get<IMatchDatasRepository>().GetListAsync(x => x.MatchId == match.Id && oddsTypes.Contains(x.Type)
-                && (x.CompanyId == config.CompanyId || sourceCompanyIds.Contains(x.CompanyId)));
+            var datas = await Get<IMatchDatasRepository>().GetListAsync(x => x.MatchId == match.Id && oddsTypes.Contains(x.Type) && x.CompanyId == config.CompanyId);
             return datas.Select(x => MatchSummaryAnalysis.Analyse(type, x.Data, sectionConfig, match.StartDate)).FirstOrDefault(x => x != null);
         }
     }

@@ -195,8 +195,10 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
 
         /// <summary>
         /// 推荐的完场判定：1 中、0 不中、-1 无推荐（或盘口无法解析）。让球盘口为主队让出的球数（负为受让，
-        /// "0/0.5" 取平均），主队得失球减盘口大于 0 为胜、小于 0 为负；进球盘口为大小球线，总进球大于线为大、小于为小
+        /// "0/0.5"、"半球/一球" 取平均，受为受让），主队得失球减盘口大于 0 为胜、小于 0 为负；进球盘口为大小球线，总进球大于线为大、小于为小
         /// </summary>
+        private static readonly Dictionary<string, decimal> LineNames = new() { ["平手"] = 0, ["半球"] = 0.5m, ["一球"] = 1, ["球半"] = 1.5m, ["两球"] = 2, ["两球半"] = 2.5m, ["三球"] = 3 };
+
         public static int Verdict(PlayType type, List<PlayType5DataDto> items, decimal homeScore, decimal visitingScore)
         {
             var kind = Kind(type);
@@ -209,14 +211,15 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
             {
                 return pick.Value.Label == (homeScore > visitingScore ? "胜" : homeScore == visitingScore ? "平" : "负") ? 1 : 0;
             }
-            var parts = (pick.Value.Line ?? "").Split('/');
-            var values = parts.Select(x => decimal.TryParse(x, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : (decimal?)null).ToList();
+            // "-0/0.5" 的负号、"受半球" 的受属于整条盘口
+            var text = (pick.Value.Line ?? "").Trim();
+            var values = text.TrimStart('-', '受').Split('/')
+                .Select(x => decimal.TryParse(x, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? Math.Abs(v) : LineNames.TryGetValue(x.Trim(), out var n) ? n : (decimal?)null).ToList();
             if (values.Any(x => x == null))
             {
                 return -1;
             }
-            // "-0/0.5" 的负号属于整条盘口
-            var line = values.Average(x => Math.Abs(x.Value)) * (parts[0].TrimStart().StartsWith('-') ? -1 : 1);
+            var line = values.Average(x => x.Value) * (text.StartsWith('-') || text.StartsWith('受') ? -1 : 1);
             var diff = kind == PlayType.Asian ? homeScore - visitingScore - line : homeScore + visitingScore - line;
             return (pick.Value.Label == "胜" || pick.Value.Label == "大" ? diff > 0 : diff < 0) ? 1 : 0;
         }
