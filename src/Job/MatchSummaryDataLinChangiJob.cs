@@ -678,8 +678,6 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             }
             LinChangDataDto firstAndLastData = await GetFirstAndLastData(recordhList, dataStartTime, dataEndTime);
             PlayType5DataDto result = new PlayType5DataDto();
-            // When the handicap moved, this path returns before UpdateAsync, so nothing is stored.
-            // The match's Result is not marked either, and the next run tries again.
             if (firstAndLastData.FirstData[2]!= firstAndLastData.LastData[2])
             {
                 result.R = firstAndLastData.LastData[2];
@@ -694,13 +692,12 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
                 List<object> fuList = new List<object>();
                 fuList.Add("负");
-                fuList.Add(firstAndLastData.FirstData[3]);
-                shengList.Add(0);
-                shengList.Add(0);
-                shengList.Add(0);
+                fuList.Add(firstAndLastData.LastData[3]);
+                fuList.Add(0);
+                fuList.Add(0);
+                fuList.Add(0);
                 list.Add(fuList);
                 result.D = list;
-                return;
             }
             else
             {

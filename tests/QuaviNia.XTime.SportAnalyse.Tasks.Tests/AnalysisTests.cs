@@ -183,6 +183,19 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         }
 
         [Fact]
+        public async Task LinChangi_job_stores_the_last_prices_when_the_handicap_line_moved()
+        {
+            await using var host = await JobHost.CreateAsync();
+            // 10:00 -> 23:59: the handicap line moves from 0.5/1 to 0.5
+            var match = await SeedPageMatchAsync(host, "2001", DateTime.Now.AddMinutes(30), new[] { PlayType.LinChangRangQiu }, Config("2", "00:00", "10:00", "23:59"));
+
+            await host.RunJobAsync<MatchSummaryDataLinChangiJob>();
+
+            Assert.Equal("{\"R\":\"0.5\",\"D\":[[\"胜\",\"0.80\",0,0,0],[\"负\",\"1.05\",0,0,0]],\"IsRight\":false}", (await host.ListAsync<MatchSummaryDatas>()).Single().Data);
+            Assert.Equal("8:0", Pairs(await host.ListAsync<Matches>(), match.Id));
+        }
+
+        [Fact]
         public async Task JingCaiJieBao_job_compares_the_first_and_the_last_odds_of_today_until_16()
         {
             await using var host = await JobHost.CreateAsync();
