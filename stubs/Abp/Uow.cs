@@ -1,6 +1,8 @@
 // Stand-in for Volo.Abp.Uow (not served by any registry): a unit of work here is only a scope.
-// Every repository write is saved at once, so nothing depends on a unit of work being completed.
+// Every repository write is saved at once, so completing a unit of work has nothing left to save.
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Volo.Abp.DependencyInjection;
 
 namespace Volo.Abp.Uow
@@ -11,6 +13,7 @@ namespace Volo.Abp.Uow
 
     public interface IUnitOfWork : IDisposable
     {
+        Task CompleteAsync(CancellationToken cancellationToken = default);
     }
 
     public interface IUnitOfWorkEnabled
@@ -30,6 +33,8 @@ namespace Volo.Abp.Uow
 
         private sealed class UnitOfWork : IUnitOfWork
         {
+            public Task CompleteAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+
             public void Dispose()
             {
             }
