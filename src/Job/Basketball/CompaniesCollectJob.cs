@@ -109,7 +109,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                 {
                     var url = "https://nba.titan007.com/odds/AsianOdds_n.aspx?id=597531&l=0";
 
-                    var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
+                    using var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
 
                     // Registers the legacy code pages so a non-UTF-8 charset declared by the page
                     // can be decoded; it has to run before the body is read.
@@ -164,10 +164,13 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                         await _sourceSiteCompaniesRepository.InsertAsync(sourceSiteCompany, true);
 
                     }
+
+                    await uow.CompleteAsync();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _logger.LogError(e, "-----篮球让球公司采集错误！");
             }
         }
 
@@ -180,7 +183,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                 {
                     var url = "https://nba.titan007.com/odds/OverDown_n.aspx?id=597531&l=0";
 
-                    var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
+                    using var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
 
                     Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 
@@ -220,10 +223,13 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                         await _sourceSiteCompaniesRepository.InsertAsync(sourceSiteCompany, true);
 
                     }
+
+                    await uow.CompleteAsync();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _logger.LogError(e, "-----篮球进球公司采集错误！");
             }
         }
 
@@ -236,7 +242,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                 {
                     var url = "https://nba.titan007.com/Script/1x2/companies.js";
 
-                    var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
+                    using var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
 
                     Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 
@@ -276,10 +282,13 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                         await _sourceSiteCompaniesRepository.InsertAsync(sourceSiteCompany, true);
 
                     }
+
+                    await uow.CompleteAsync();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _logger.LogError(e, "-----篮球胜平负公司采集错误！");
             }
         }
 
