@@ -109,8 +109,9 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 }
 
                 Console.WriteLine("-----捷报比赛采集开始！" + "任务名称：" + jobName);
-                // JobParam is optional. Without it, args keeps its default instance; a JSON "null"
-                // makes it null and stops the run.
+                // JobParam carries the ChannelId whose sports are collected (the start always sets it,
+                // '' for a row without one). Without it, args keeps its default instance and no sport
+                // matches, so the run does nothing; a JSON "null" makes it null and stops the run.
                 var jobParam = context.JobDetail.JobDataMap["JobParam"].ToString();
                 if (!string.IsNullOrEmpty(jobParam))
                 {
@@ -186,6 +187,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                             await NotStartMatchDealFootball(sport.Id);
                         }
                     }
+                    await uow.CompleteAsync();
                 }
             }
             catch (Exception e)
@@ -721,10 +723,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             var matches = await _matchesRepository.GetListAsync(x => x.Status == MatcheStatus.未开赛 && x.StartDate <= startDate && x.SportId == sportId);
             if (matches.Any())
             {
-                matches.ForEach(async x =>
+                foreach (var x in matches)
                 {
                     await _matchesManager.UpdateStatusAsync(x, MatcheStatus.延期);
-                });
+                }
                 await _matchesRepository.UpdateManyAsync(matches);
             }
         }
@@ -752,15 +754,15 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             }
 
             // The detail response is a single "^"-separated record; fields are read by fixed
-            // position.
+            // position, up to index 61, so a shorter record is left unread.
             var values = html.Split("^");
-            if (!values.Any())
+            if (values.Length < 62)
             {
                 return;
             }
 
-            // -1 marks a score that is missing or unparsable.
-            var homeTeamScore = -1M;
+            // A score that is missing or unparsable keeps the stored one.
+            var homeTeamScore = currentMatch.HomeTeamScore;
             try
             {
                 homeTeamScore = decimal.Parse(values[10]);
@@ -769,7 +771,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             {
             }
 
-            var visitingTeamScore = -1M;
+            var visitingTeamScore = currentMatch.VisitingTeamScore;
             try
             {
                 visitingTeamScore = decimal.Parse(values[11]);
@@ -778,7 +780,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             {
             }
 
-            var homeTeamHalfScore = -1M;
+            var homeTeamHalfScore = currentMatch.HomeTeamHalfScore;
             try
             {
                 homeTeamHalfScore = decimal.Parse(values[26]);
@@ -787,7 +789,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             {
             }
 
-            var visitingTeamHalfScore = -1M;
+            var visitingTeamHalfScore = currentMatch.VisitingTeamHalfScore;
             try
             {
                 visitingTeamHalfScore = decimal.Parse(values[27]);
@@ -807,7 +809,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             }
 
             var startDate = values[5];
-            var startDateInt = 0L;
+            var startDateInt = currentMatch.StartDate;
             try
             {
                 startDateInt = long.Parse(startDate);
@@ -828,8 +830,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             int.TryParse(values[50], out int visitingTeamCornerKick);
 
             var winTeam = -1;
-            // 1 means home leads, 2 means away leads, 0 means level; this includes both scores
-            // being -1.
+            // 1 means home leads, 2 means away leads, 0 means level.
             if (homeTeamScore > visitingTeamScore)
             {
                 winTeam = 1;

@@ -85,6 +85,24 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         }
 
         [Theory]
+        [InlineData(1500, MatcheStatus.上半场)] // a GetLiveScore answer short of fields: the match is left as it is, the run goes on to 延期
+        [InlineData(1501, MatcheStatus.下半场)] // one without kick-off and scores: the stored ones are kept
+        public async Task MatchCurrentCollectJob_keeps_what_a_GetLiveScore_answer_lacks(int id, MatcheStatus status)
+        {
+            await using var host = await JobHost.CreateAsync();
+            var section = await Seed.SectionAsync(host);
+            var start = Seed.Date(DateTime.Now.AddHours(-2));
+            await Match(host, section, "football" + id, start, MatcheStatus.上半场, await Team(host, "football1103"), await Team(host, "football1104"));
+            await Match(host, section, "football1502", Seed.Date(DateTime.Now.AddHours(-3)), MatcheStatus.未开赛);
+
+            await host.RunJobAsync<MatchCurrentCollectJob>($"{{\"ChannelId\":\"{Seed.ChannelId}\"}}");
+
+            var m = await Matches(host);
+            var match = m["football" + id];
+            Assert.Equal((status, start, 0m, 0m, MatcheStatus.延期), (match.Status, match.StartDate, match.HomeTeamScore, match.VisitingTeamScore, m["football1502"].Status));
+        }
+
+        [Theory]
         [InlineData("0", MatcheStatus.未开赛)]
         [InlineData("3", MatcheStatus.下半场)]
         [InlineData("-1", MatcheStatus.完场)]
