@@ -215,13 +215,12 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 }
               
                 var typeList = _regexHelper.GetMachesList(matcheCompanyDataHtml, typeRegex, "text");
-                // The page must yield exactly three gts tables, one per play type. Otherwise the
-                // loop breaks, so the remaining bookmakers of this match are skipped too, not just
-                // this one.
+                // The page must yield exactly three gts tables, one per play type. Otherwise this
+                // bookmaker is skipped and the next one is read.
                 if (!typeList.Any()||typeList.Count()!=3)
                 {
                     _logger.LogInformation("-----MatcheDataSpider !typeList.Any()");
-                    break;
+                    continue;
                 }
 
                 // Captures the minute, three odds cells, a date and a time split by <br />, and a
@@ -230,10 +229,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // The table order is taken as handicap, goal total, then win/draw/loss, matching
                 // the PlayType passed to each CreateAsync below.
                 var rangRecordList = _regexHelper.GetMachesList(typeList[0], regex, new List<string> { "minute", "record1", "record2", "record3", "record4", "record5", "record6" },true);
-                if (rangRecordList.Any())
+                if (playTypes.Contains(PlayType.Range) && rangRecordList.Any())
                 {
-                    // The empty catch keeps a failed insert, including a null CompanyId throwing
-                    // on .Value, from stopping the other two play types or the other bookmakers.
+                    // The catch logs a failed insert, including a null CompanyId throwing on
+                    // .Value, and keeps it from stopping the other two play types or the other
+                    // bookmakers.
                     try
                     {
                         var rangMatchData = await _matchDatasManager.CreateAsync(
@@ -245,15 +245,16 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
                         rangMatchData = await _matchDatasRepository.InsertAsync(rangMatchData, true);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        _logger.LogError(e, "-----保存让球数据错误！");
                     }
 
                     
                 }
 
                 var jinQiuRecordList = _regexHelper.GetMachesList(typeList[1], regex, new List<string> { "minute", "record1", "record2", "record3", "record4", "record5", "record6" },true);
-                if (jinQiuRecordList.Any())
+                if (playTypes.Contains(PlayType.JinQiu) && jinQiuRecordList.Any())
                 {
 
                     try
@@ -267,13 +268,14 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
                         jinQiuData = await _matchDatasRepository.InsertAsync(jinQiuData, true);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        _logger.LogError(e, "-----保存进球数据错误！");
                     }
                 }
 
                 var shengPingFuRecordList = _regexHelper.GetMachesList(typeList[2], regex, new List<string> { "minute", "record1", "record2", "record3", "record4", "record5", "record6" },true);
-                if (shengPingFuRecordList.Any())
+                if (playTypes.Contains(PlayType.ShengPingFu) && shengPingFuRecordList.Any())
                 {
                     try
                     {
@@ -286,8 +288,9 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
                         shengPingFuData = await _matchDatasRepository.InsertAsync(shengPingFuData, true);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        _logger.LogError(e, "-----保存胜平负数据错误！");
                     }
                 }
 

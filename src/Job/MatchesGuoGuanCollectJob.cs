@@ -212,7 +212,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
             //总网址
             var url = $"https://www.310win.com/buy/JingCaiHunhe.aspx?typeID=100&oddstype=2&date={date}";
-            var response = QSodaHttp.Url(url).GetHttpResponseMessage();
+            using var response = QSodaHttp.Url(url).GetHttpResponseMessage();
             //爬取Html页面
             var html = response.Content.ReadAsStringAsync().Result;
             _logger.LogInformation("-----_htmlHelper.GetHtmlString");
@@ -242,7 +242,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             // Cells 52, 53 and 54 are the three win/draw/loss outcomes. Each right group captures
             // "bonus" when that cell carries the bonus class and is empty otherwise. The text
             // groups hold the outcome label and the value groups hold the odds.
-            var shengPingFuValueRegex = """<td[\s]*id="cell_[\d]+_52".*?>.*?(class=')*(?<right1>(bonus)*)(')*<b>(?<text1>.*?)</b>.*?<span.*?id="sp_[\d]+_52">(?<value1>.*?)</span>.*?<td id="cell_[\d]+_53\".*?(class=')*(?<right2>(bonus)*)(')*<b>(?<text2>.*?)</b>.*?<span.*?id="sp_[\d]+_53">(?<value2>.*?)</span>.*?<td[\s]*id="cell_[\d]+_54".*?(class=')*(?<right3>(bonus)*)(')*><b>(?<text3>.*?)</b>.*?<span.*?id="sp_[\d]+_54">(?<value3>.*?)</span>""";
+            var shengPingFuValueRegex = """<td[\s]*id="cell_[\d]+_52".*?(class=')*(?<right1>(bonus)*)(')*><b>(?<text1>.*?)</b>.*?<span.*?id="sp_[\d]+_52">(?<value1>.*?)</span>.*?<td id="cell_[\d]+_53\".*?(class=')*(?<right2>(bonus)*)(')*><b>(?<text2>.*?)</b>.*?<span.*?id="sp_[\d]+_53">(?<value2>.*?)</span>.*?<td[\s]*id="cell_[\d]+_54".*?(class=')*(?<right3>(bonus)*)(')*><b>(?<text3>.*?)</b>.*?<span.*?id="sp_[\d]+_54">(?<value3>.*?)</span>""";
 
             //让球正则
             var rangQiuTextRegex = """<tr[\s]*class="hunhe_1">(?<text>.*?)</tr>""";

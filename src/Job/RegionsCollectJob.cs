@@ -223,11 +223,20 @@ public class RegionsCollectJob : IJob, IUnitOfWorkEnabled
         foreach (var regionStr in regionsStrList)
         {
             _logger.LogInformation("regionStr Start:{RegionStr}", regionStr);
-            // An empty extraction makes JsonDocument.Parse throw. Nothing here catches that, so
-            // one bad statement ends the loop for all regions after it.
-            var arrayContent = ExtractArrayContent(regionStr);
-            var jsonContent = ConvertToJson(arrayContent);
-            var regionData = ConvertJsonToRegionData(jsonContent);
+            // An empty or cut extraction makes JsonDocument.Parse throw. The catch logs that
+            // statement and the loop goes on with the regions after it.
+            RegionData regionData;
+            try
+            {
+                var arrayContent = ExtractArrayContent(regionStr);
+                var jsonContent = ConvertToJson(arrayContent);
+                regionData = ConvertJsonToRegionData(jsonContent);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "-----解析地区信息异常！");
+                continue;
+            }
             await PrintAreaData(regionData, sportId, sportCode);
             _logger.LogInformation("regionStr End:{RegionStr}", regionStr);
         }
@@ -413,7 +422,7 @@ public class RegionsCollectJob : IJob, IUnitOfWorkEnabled
                 var detailUrl = $"https://info.nowscore.com/cn/SubLeague/{competitions.Id}.html";
                 // This is a blocking HTTP call inside an async method, and .Result waits
                 // synchronously for the body.
-                var sesonMatchesResponse = Soda.Http.Core.QSodaHttp.Url(detailUrl).GetHttpResponseMessage();
+                using var sesonMatchesResponse = Soda.Http.Core.QSodaHttp.Url(detailUrl).GetHttpResponseMessage();
                 string sesonMatchesHtml = sesonMatchesResponse.Content.ReadAsStringAsync().Result;
                 if (!string.IsNullOrEmpty(sesonMatchesHtml))
                 {

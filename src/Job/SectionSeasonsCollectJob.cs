@@ -127,7 +127,7 @@ public class SectionSeasonsCollectJob : IJob
                         //2、从最初赛季到最新赛季
                         foreach (var season in seasonList)
                         {
-                            // A failure on one season is swallowed, so the remaining seasons and
+                            // A failure on one season is logged, so the remaining seasons and
                             // sections still get processed.
                             try
                             {
@@ -143,6 +143,7 @@ public class SectionSeasonsCollectJob : IJob
                             }
                             catch (Exception e)
                             {
+                                _logger.LogError(e, "-----保存赛季错误！");
                             }
                         }
                     }
@@ -166,13 +167,13 @@ public class SectionSeasonsCollectJob : IJob
             // The version query changes once an hour, for example "2024010113" at 13:00, so a
             // cached copy is reused for at most that hour. The "c" file is tried first and the "s"
             // file only when the "c" file comes back empty.
-            var seUrl = $"https://info.nowscore.com/jsData/matchResult/{seasonList[0]}/c{id}.js?version={DateTime.Now.ToString("yyyyMMddhh")}";
+            var seUrl = $"https://info.nowscore.com/jsData/matchResult/{seasonList[0]}/c{id}.js?version={DateTime.Now.ToString("yyyyMMddHH")}";
             // The timeout is 1 * 60 * 1000 = 60000, which is one minute if the unit is
             // milliseconds.
             var seHtml = _htmlHelper.GetHtmlString(seUrl, System.Text.Encoding.UTF8, timeOut: 1 * 60 * 1000);
             if (string.IsNullOrEmpty(seHtml))
             {
-                seUrl = $"https://info.nowscore.com/jsData/matchResult/{seasonList[0]}/s{id}.js?version={DateTime.Now.ToString("yyyyMMddhh")}";
+                seUrl = $"https://info.nowscore.com/jsData/matchResult/{seasonList[0]}/s{id}.js?version={DateTime.Now.ToString("yyyyMMddHH")}";
                 seHtml = _htmlHelper.GetHtmlString(seUrl, System.Text.Encoding.UTF8, timeOut: 1 * 60 * 1000);
             }
             if (!string.IsNullOrEmpty(seHtml))

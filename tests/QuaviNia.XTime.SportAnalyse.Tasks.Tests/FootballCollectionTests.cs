@@ -40,6 +40,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             Assert.All(regions, x => Assert.Equal((Seed.ChannelId, Seed.FootballId), (x.ChannelId, x.SportId)));
             var england = Assert.Single(regions, x => x.Code == "football101");
             Assert.Equal("football10001", regions.Single(x => x.Id == england.ParentId).Code);
+            // stored after InfoID_104, whose quoted name holds a semicolon: that statement alone is skipped
             Assert.Equal("football10003", regions.Single(x => x.Id == regions.Single(r => r.Code == "football102").ParentId).Code);
             Assert.Equal(8, regions.Count); // InfoID_103 names continent 9: no parent, skipped
             var config = host.Host.Services.GetRequiredService<IConfiguration>();

@@ -114,6 +114,22 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         }
 
         [Fact]
+        public async Task MatchCurrentDataCollectJob_stores_only_the_play_types_not_stored_yet()
+        {
+            await using var host = await JobHost.CreateAsync();
+            var section = await Seed.SectionAsync(host);
+            var company = await Company(host, "bet365", "nsf3I18");
+            var finished = await Match(host, section, "ns1002", Seed.Date(DateTime.Now.AddHours(-2)), MatcheStatus.完场);
+            await Add(host, sp => sp.GetRequiredService<MatchDatasManager>().CreateAsync(finished.SiteId, finished.ChannelId, finished.Id, company.Id, NowScore, PlayType.Range, "[]"));
+
+            await host.RunJobAsync<MatchCurrentDataCollectJob>();
+
+            var rows = await host.ListAsync<MatchDatas>();
+            Assert.Equal(new[] { PlayType.Range, PlayType.JinQiu, PlayType.ShengPingFu }, rows.Select(x => x.Type).Order());
+            Assert.Equal("[]", rows.Single(x => x.Type == PlayType.Range).Data);
+        }
+
+        [Fact]
         public async Task Matches3I1CollectJob_stores_and_updates_3in1_odds_of_unstarted_matches_from_today_to_two_days_ahead()
         {
             await using var host = await JobHost.CreateAsync();
@@ -150,12 +166,17 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             await Config(host, configured, PlayType.MatchCode, jingCai);
             var match = await Match(host, configured, "ns1201", Seed.Date(DateTime.Now.AddHours(5)), MatcheStatus.未开赛);
             await Match(host, other, "ns1202", Seed.Date(DateTime.Now.AddHours(5)), MatcheStatus.未开赛);
+            var drawn = await Match(host, configured, "ns1203", Seed.Date(DateTime.Now.AddHours(5)), MatcheStatus.未开赛);
 
             var taskId = await host.RunJobAsync<MatchesGuoGuanCollectJob>();
             await host.RunAsync(taskId);
 
-            var rows = await host.ListAsync<MatchDatas>();
+            var all = await host.ListAsync<MatchDatas>();
+            var rows = all.Where(x => x.MatchId != drawn.Id).ToList();
             Assert.All(rows, x => Assert.Equal((match.Id, jingCai.Id, Win310), (x.MatchId, x.CompanyId, x.SourceSiteId)));
+            // 胜平负's bonus cell: the win of ns1201, the draw of ns1203
+            Assert.Equal("""["胜","1.85","bonus","平","3.30","","负","3.90",""]""", rows.Single(x => x.Type == PlayType.ShengPingFu).Data);
+            Assert.Equal("""["胜","1.85","","平","3.30","bonus","负","3.90",""]""", all.Single(x => x.MatchId == drawn.Id && x.Type == PlayType.ShengPingFu).Data);
             Assert.Equal(new[] { PlayType.ShengPingFu, PlayType.RangQiu, PlayType.JinQiuShu, PlayType.BanQuanChang, PlayType.BiFen }, rows.Select(x => x.Type).Order());
             Assert.Equal("""["-1","胜","3.60","","平","3.45","bonus","负","1.80",""]""", rows.Single(x => x.Type == PlayType.RangQiu).Data);
             Assert.Equal("""[[["1:0","7.00","bonus"],["2:0","9.50",""]],[["0:0","8.50",""],["0:1","11.0",""]]]""", rows.Single(x => x.Type == PlayType.BiFen).Data);
