@@ -116,6 +116,7 @@ public class MatchSummaryDataJingCaiJieBaoJob : IJob
             using (var unitOfWork = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), requiresNew: true))
             {
                 await MatchSummaryDataAnalyse();
+                await unitOfWork.CompleteAsync();
             }
 
             _logger.LogInformation("-----今日进行赛事采集结束！");
@@ -221,7 +222,7 @@ public class MatchSummaryDataJingCaiJieBaoJob : IJob
             _logger.LogInformation("--------------------------------获取源站点的公司Code:" + companyCode);
             var url = $"https://live.nowscore.com/odds/3in1Odds.aspx?companyid={companyCode}&id={matchCode}";
             _logger.LogInformation("--------------------------------url:" + url);
-            HttpResponseMessage response = QSodaHttp.Url(url).GetHttpResponseMessage();
+            using HttpResponseMessage response = QSodaHttp.Url(url).GetHttpResponseMessage();
             string html = response.Content.ReadAsStringAsync().Result;
             _logger.LogInformation("-----_htmlHelper.GetHtmlString");
             // An empty page ends the loop, so the remaining bookmakers for this match are not
@@ -361,9 +362,10 @@ public class MatchSummaryDataJingCaiJieBaoJob : IJob
         List<List<object>> listResult = new List<List<object>>();
 
         // Each outcome row has the layout [name, last odds, rose flag, 0, grade]. A rise in
-        // probability is graded in bands: below 0.5 is 0, 0.5 to under 1 is 1, 1 to under 2 is 2,
-        // and so on up to 4 or more, which is 5. No rise gives [name, odds, 0, 0, 0].
-        decimal shengChange = lastShengPeiLv - firstShengPeiLv;
+        // probability, in percentage points, is graded in bands: below 0.5 is 0, 0.5 to under 1
+        // is 1, 1 to under 2 is 2, and so on up to 4 or more, which is 5. No rise gives [name,
+        // odds, 0, 0, 0].
+        decimal shengChange = (lastShengPeiLv - firstShengPeiLv) * 100;
         _logger.LogInformation($"--------------------------------shengChange:{shengChange}");
         List<object> listSheng = new List<object>();
         listSheng.Add("胜");  //名称  
@@ -406,7 +408,7 @@ public class MatchSummaryDataJingCaiJieBaoJob : IJob
         _logger.LogInformation("--------------------------------listSheng:" + JsonHelper.SerializeObject(listSheng));
         listResult.Add(listSheng);
 
-        decimal pingChange = lastPingPeiLv - firstPingPeiLv;
+        decimal pingChange = (lastPingPeiLv - firstPingPeiLv) * 100;
         List<object> listPing = new List<object>();
         listPing.Add("平");  //名称  
         listPing.Add(lastPing);  //水位
@@ -448,7 +450,7 @@ public class MatchSummaryDataJingCaiJieBaoJob : IJob
         _logger.LogInformation("--------------------------------listPing:" + JsonHelper.SerializeObject(listPing));
         listResult.Add(listPing);
 
-        decimal fuChange = lastFuPeiLv - firstFuPeiLv;
+        decimal fuChange = (lastFuPeiLv - firstFuPeiLv) * 100;
         List<object> listFu = new List<object>();
         listFu.Add("负");  //名称  
         listFu.Add(lastFu);  //水位
@@ -565,6 +567,11 @@ public class MatchSummaryDataJingCaiJieBaoJob : IJob
         firstData = todayData[0];
         _logger.LogInformation("-----firstData:" + JsonHelper.SerializeObject(firstData));
         _logger.LogInformation("-----lastData:" + JsonHelper.SerializeObject(lastData));
+        if (firstData.Count == 0 || lastData.Count == 0)
+        {
+            _logger.LogInformation("-----firstData.Count == 0||lastData.Count==0");
+            return;
+        }
         PlayType5DataDto result = new PlayType5DataDto();
         // Index 2 holds the handicap line. A changed line makes the odds at the start and end
         // incomparable, so both sides are saved with three zero flags.

@@ -149,7 +149,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
         {
             string changeUrl = "https://www.310win.com/buy/jingcai.aspx?typeID=105&oddstype=2";
 
-            HttpResponseMessage response = QSodaHttp.Url(changeUrl)
+            using HttpResponseMessage response = QSodaHttp.Url(changeUrl)
                     .GetHttpResponseMessage();
 
             // Blocks on the body read inside an async method, so the calling thread waits until

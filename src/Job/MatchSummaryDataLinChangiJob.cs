@@ -111,11 +111,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // Switches to the fixed tenant before any repository call, so queries are scoped
                 // to that tenant's data.
                 _currentTenant.Change(tenantId);
-                // The unit of work is never completed, so changes rely on the immediate saves made
-                // inside the called services.
+                // The unit of work is completed once the analysis is done.
                 using (var uow = _unitOfWorkManager.Begin())
                 {
                     await MatchSummaryDataAnalyse();
+                    await uow.CompleteAsync();
                 }
                 _logger.LogInformation("-----今日进行赛事采集结束！");
             }
@@ -207,7 +207,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // same way, the match id is the match code with "ns" removed.
                 string companyCode = company.Code.Replace(codePreFootBall3I1, "");
                 string url = $"https://live.nowscore.com/odds/3in1Odds.aspx?companyid={companyCode}&id={matchCode}";
-                var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
+                using var response = Soda.Http.Core.QSodaHttp.Url(url).GetHttpResponseMessage();
                 // Blocks on the response body instead of awaiting it.
                 string html = response.Content.ReadAsStringAsync().Result;
                 if (string.IsNullOrEmpty(html))
@@ -324,6 +324,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 return;
             }
             LinChangDataDto firstAndLastData = await GetFirstAndLastData(recordhList, dataStartTime, dataEndTime);
+            if (firstAndLastData.FirstData == null || firstAndLastData.LastData == null)
+            {
+                _logger.LogInformation($"-----firstAndLastData.FirstData == null || firstAndLastData.LastData == null");
+                return;
+            }
             PlayType5DataDto result = new PlayType5DataDto();
             // The line value is compared as text, so "2.5" and "2.50" count as a change.
             if (firstAndLastData.FirstData[2] != firstAndLastData.LastData[2])
@@ -358,12 +363,12 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 List<List<object>> list = new List<List<object>>();
                 result.R = firstAndLastData.LastData[2];
 
-                var shengChange = lastShengPeiLv - firstShengPeiLv;
+                var shengChange = (lastShengPeiLv - firstShengPeiLv) * 100;
                 List<object> listSheng = new List<object>();
                 listSheng.Add(firstAndLastData.LastData[1]);
                 // A change of 0 or less is stored as [price, 0, 0, 0]. A rise gets flag 1, then 0,
-                // then a grade: below 0.5 is 0, 0.5 to 1 is 1, and each whole step after that adds
-                // one, up to 5 for 4 or more.
+                // then a grade in percentage points: below 0.5 is 0, 0.5 to 1 is 1, and each whole
+                // step after that adds one, up to 5 for 4 or more.
                 if (shengChange > 0)
                 {
                     listSheng.Add(1);
@@ -402,7 +407,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
                 list.Add(listSheng);
 
-                var fuChange = lastFuPeiLv - firstFuPeiLv;
+                var fuChange = (lastFuPeiLv - firstFuPeiLv) * 100;
                 List<object> listFu = new List<object>();
                 listFu.Add(firstAndLastData.LastData[3]);
                 if (fuChange > 0)
@@ -482,6 +487,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 return;
             }
             LinChangDataDto firstAndLastData = await GetFirstAndLastData(recordhList, dataStartTime, dataEndTime);
+            if (firstAndLastData.FirstData == null || firstAndLastData.LastData == null)
+            {
+                _logger.LogInformation($"-----firstAndLastData.FirstData == null || firstAndLastData.LastData == null");
+                return;
+            }
             decimal firstFanJiangLv = LinChangShengPingFuFanJiangLv(firstAndLastData.FirstData);
             decimal lastFanJiangLv = LinChangShengPingFuFanJiangLv(firstAndLastData.LastData);
 
@@ -493,7 +503,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             decimal lastPingPeiLv = LinChangRangQiuGaiLv(lastFanJiangLv, firstAndLastData.LastData[2]);
             decimal lastFuPeiLv = LinChangRangQiuGaiLv(lastFanJiangLv, firstAndLastData.LastData[3]);
             List<List<object>> listResult = new List<List<object>>();
-            var shengChange = lastShengPeiLv - firstShengPeiLv;
+            var shengChange = (lastShengPeiLv - firstShengPeiLv) * 100;
             _logger.LogInformation($"--------------------------------shengChange:{shengChange}");
             List<object> listSheng = new List<object>();
             listSheng.Add("胜");
@@ -535,7 +545,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             }
             _logger.LogInformation($"--------------------------------listSheng:" + JsonHelper.SerializeObject(listSheng));
             listResult.Add(listSheng);
-            var pingChange = lastPingPeiLv - firstPingPeiLv;
+            var pingChange = (lastPingPeiLv - firstPingPeiLv) * 100;
             List<object> listPing = new List<object>();
             listPing.Add("平");
             listPing.Add(firstAndLastData.LastData[2]);
@@ -576,7 +586,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             }
             _logger.LogInformation($"--------------------------------listPing:" + JsonHelper.SerializeObject(listPing));
             listResult.Add(listPing);
-            var fuChange = lastFuPeiLv - firstFuPeiLv;
+            var fuChange = (lastFuPeiLv - firstFuPeiLv) * 100;
             List<object> listFu = new List<object>();
             listFu.Add("负");
             listFu.Add(firstAndLastData.LastData[3]);
@@ -642,8 +652,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             List<int> indexList = listResult.Select(x => (int)x[4]).ToList();
             int index = indexList.OrderByDescending(x => x).FirstOrDefault();
             match.ConfidenceIndex = index;
-            // Saves right away, so the confidence index is written even though the job's unit of
-            // work is never completed.
+            // Saves right away.
             match = await _matchesRepository.UpdateAsync(match,true);
         }
 
@@ -677,6 +686,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 return;
             }
             LinChangDataDto firstAndLastData = await GetFirstAndLastData(recordhList, dataStartTime, dataEndTime);
+            if (firstAndLastData.FirstData == null || firstAndLastData.LastData == null)
+            {
+                _logger.LogInformation($"-----firstAndLastData.FirstData == null || firstAndLastData.LastData == null");
+                return;
+            }
             PlayType5DataDto result = new PlayType5DataDto();
             if (firstAndLastData.FirstData[2]!= firstAndLastData.LastData[2])
             {
@@ -713,7 +727,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // R holds the handicap as last read, as text.
                 result.R = firstAndLastData.LastData[2];
 
-                var shengChange = lastShengPeiLv - firstShengPeiLv;                
+                var shengChange = (lastShengPeiLv - firstShengPeiLv) * 100;                
                 List<object> listSheng = new List<object>();
                 listSheng.Add("胜");
                 listSheng.Add(firstAndLastData.LastData[1]);
@@ -755,7 +769,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                   
                 list.Add(listSheng);
 
-                var fuChange = lastFuPeiLv - firstFuPeiLv;
+                var fuChange = (lastFuPeiLv - firstFuPeiLv) * 100;
                 List<object> listFu = new List<object>();
                 listFu.Add("负");
                 listFu.Add(firstAndLastData.LastData[3]);
@@ -866,7 +880,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
         /// <summary>
         /// Picks the last row in the window as LastData and the first row in the window as
         /// FirstData, both matched on "MM-dd" day text and "HH:mm" time. When one or no row falls
-        /// on those days, both stay unset and the callers' FirstData[...] indexing fails.
+        /// on those days, or none passes the time test, they stay unset and the callers return.
         /// </summary>
         private async Task<LinChangDataDto> GetFirstAndLastData(List<List<string>> recordhList, DateTime dataStartTime, DateTime dataEndTime)
         {
@@ -876,8 +890,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             dataDays.Add(dataEndTime.ToString("MM-dd"));
             dataDays = dataDays.Distinct().ToList();
             // Rows are filtered by the record4 text (e.g. "06-14") against the window's day or
-            // days. A window crossing midnight keeps rows of both days, but the hour comparisons
-            // below ignore the day.
+            // days. A window crossing midnight keeps rows of both days: a row of the start day is
+            // before the end time, and a row of the end day is after the start time.
             var todayData = recordhList.Where(x => dataDays.Contains(x[4])).ToList();
             if (todayData.Count > 1)
             {
@@ -890,7 +904,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     int minute = int.Parse(item[5].Split(':')[1]);
                     // Given an end time of 18:30, "18:25" and "17:59" qualify and "18:31" does
                     // not.
-                    if ((hour == dataEndTime.Hour && minute <= dataEndTime.Minute) || hour < dataEndTime.Hour)
+                    if (item[4] != dataEndTime.ToString("MM-dd") || (hour == dataEndTime.Hour && minute <= dataEndTime.Minute) || hour < dataEndTime.Hour)
                     {
                         firstAndLastData.LastData = item;
                         break;
@@ -906,7 +920,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     int minute = int.Parse(item[5].Split(':')[1]);
                     // Given a start time of 18:00, "18:00" and "18:05" qualify and "17:59" does
                     // not.
-                    if ((hour == dataStartTime.Hour && minute >= dataStartTime.Minute) || hour > dataStartTime.Hour)
+                    if (item[4] != dataStartTime.ToString("MM-dd") || (hour == dataStartTime.Hour && minute >= dataStartTime.Minute) || hour > dataStartTime.Hour)
                     {
                         firstAndLastData.FirstData = item;
                         break;

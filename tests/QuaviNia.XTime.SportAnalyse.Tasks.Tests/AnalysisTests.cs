@@ -179,6 +179,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             var summaries = await host.ListAsync<MatchSummaryDatas>();
             Assert.All(summaries, x => Assert.Equal(match.Id, x.MatchId));
             Assert.Equal(("0.5:胜", "2.5:小", ":胜"), (Picks(summaries, PlayType.LinChangRangQiu), Picks(summaries, PlayType.LinChangJinQiu), Picks(summaries, PlayType.LinChangShengPingFu)));
+            // home 2.10 -> 1.90: its probability rises 4.4 points (grade 5)
+            Assert.Equal("[[\"胜\",\"1.90\",1,0,5],[\"平\",\"3.30\",0,0,0],[\"负\",\"4.00\",0,0,0]]", summaries.Single(x => x.Type == PlayType.LinChangShengPingFu).Data);
             Assert.Equal("7:0,8:0,9:0", Pairs(await host.ListAsync<Matches>(), match.Id));
         }
 
@@ -196,6 +198,22 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         }
 
         [Fact]
+        public async Task LinChangi_job_goes_on_to_the_next_match_when_one_has_no_odds_in_the_window()
+        {
+            await using var host = await JobHost.CreateAsync();
+            // page 2500: today's rows at 17:00 and 18:00 only, none from 23:58
+            var types = new[] { PlayType.LinChangRangQiu, PlayType.LinChangJinQiu, PlayType.LinChangShengPingFu };
+            var first = await SeedPageMatchAsync(host, "2500", DateTime.Now.AddMinutes(30), types, Config("2", "00:00", "23:58", "23:59"));
+            var match = await Seed.MatchAsync(host, (await host.ListAsync<Sections>()).Single(), "ns2001", first.StartDate, MatcheStatus.未开赛);
+
+            await host.RunJobAsync<MatchSummaryDataLinChangiJob>();
+
+            Assert.All(await host.ListAsync<MatchSummaryDatas>(), x => Assert.Equal(match.Id, x.MatchId));
+            var matches = await host.ListAsync<Matches>();
+            Assert.Equal(("", "7:0,8:0,9:0"), (Pairs(matches, first.Id), Pairs(matches, match.Id)));
+        }
+
+        [Fact]
         public async Task JingCaiJieBao_job_compares_the_first_and_the_last_odds_of_today_until_16()
         {
             await using var host = await JobHost.CreateAsync();
@@ -208,7 +226,22 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             // 09:00 -> 10:00: handicap odds 0.85 -> 0.88 (grade 3); 1X2 home 2.30 -> 2.20, its probability rises
             Assert.Equal("{\"R\":\"0.5/1\",\"D\":[[\"胜\",0.88,1,0,3],[\"负\",0.97,0,0,0]],\"IsRight\":false}", summaries.Single(x => x.Type == PlayType.ChangRangQiu).Data);
             Assert.Equal(":胜", Picks(summaries, PlayType.ChangShengPingFu));
+            // home 2.30 -> 2.20: its probability rises 1.8 points (grade 2)
+            Assert.Equal("[[\"胜\",2.20,1,0,2],[\"平\",3.10,0,0,0],[\"负\",3.30,0,0,0]]", summaries.Single(x => x.Type == PlayType.ChangShengPingFu).Data);
             Assert.Equal("10:0,11:0", Pairs(await host.ListAsync<Matches>(), match.Id));
+        }
+
+        [Fact]
+        public async Task JingCaiJieBao_job_goes_on_to_the_next_match_when_one_has_no_handicap_odds_until_16()
+        {
+            await using var host = await JobHost.CreateAsync();
+            // page 2500: today's rows at 17:00 and 18:00 only
+            var first = await SeedPageMatchAsync(host, "2500", DateTime.Today.AddHours(12), new[] { PlayType.ChangRangQiu }, "");
+            var match = await Seed.MatchAsync(host, (await host.ListAsync<Sections>()).Single(), "ns2001", first.StartDate, MatcheStatus.未开赛);
+
+            await host.RunJobAsync<MatchSummaryDataJingCaiJieBaoJob>();
+
+            Assert.Equal(match.Id, Assert.Single(await host.ListAsync<MatchSummaryDatas>()).MatchId);
         }
 
         [Fact]
@@ -260,6 +293,14 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         [InlineData(3.99, 4)]
         [InlineData(4, 5)]
         public void Grade_bands(double change, int grade) => Assert.Equal(grade, MatchSummaryAnalysis.Grade((decimal)change));
+
+        [Fact]
+        public void A_rise_of_the_probability_is_graded_in_percentage_points()
+        {
+            // home 2.30 -> 2.20: its probability rises from 40.3% to 42.1%
+            var odds = new Tasks.Dtos.LinChangDataDto { FirstData = new() { "", "2.30", "3.10", "3.10" }, LastData = new() { "", "2.20", "3.10", "3.30" } };
+            Assert.Equal("[\"胜\",\"2.20\",1,0,2]", JsonHelper.SerializeObject(MatchSummaryAnalysis.Analyse(PlayType.EuropeOdds, odds).D[0]));
+        }
 
         [Fact]
         public void First_and_last_odds_are_the_earliest_and_latest_rows_inside_the_window()

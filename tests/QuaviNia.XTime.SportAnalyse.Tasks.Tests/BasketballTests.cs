@@ -66,8 +66,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             var rows = await host.ListAsync<MatchSummaryDatas>();
             Assert.All(rows, x => Assert.Equal(match.Id, x.MatchId));
             Assert.Equal("{\"R\":\"-6.5\",\"D\":[[\"胜\",\"1.15\",0,0,0],[\"负\",\"4.50\",0,0,0]],\"IsRight\":false}", rows.Single(x => x.Type == (PlayType)3).Data);
-            Assert.Equal("{\"R\":\"215.5\",\"D\":[[\"1.85\",1,0,0],[\"1.95\",0,0,0]],\"IsRight\":false}", rows.Single(x => x.Type == (PlayType)1).Data);
-            Assert.Equal("[[\"胜\",\"1.40\",1,0,0],[\"负\",\"2.90\",0,0,0]]", rows.Single(x => x.Type == (PlayType)2).Data);
+            Assert.Equal("{\"R\":\"215.5\",\"D\":[[\"1.85\",1,0,3],[\"1.95\",0,0,0]],\"IsRight\":false}", rows.Single(x => x.Type == (PlayType)1).Data);
+            Assert.Equal("[[\"胜\",\"1.40\",1,0,5],[\"负\",\"2.90\",0,0,0]]", rows.Single(x => x.Type == (PlayType)2).Data);
             var matches = await host.ListAsync<Matches>();
             Assert.Equal("[[3,0],[1,0],[2,0]]", matches.Single(x => x.Id == match.Id).Result);
         }
@@ -76,8 +76,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         /// 让球页（新到旧）：21:00 -6.5 1.15/4.50，19:30 -5.5 1.15/4.50，15:00 -5.5 1.60/2.20，12:00 -5.5 3.50/1.30，09:00 -4.5 1.90/1.90
         /// </summary>
         [Theory]
-        [InlineData("10:00", "20:00", "{\"R\":\"-5.5\",\"D\":[[\"胜\",\"1.15\",1,0,1],[\"负\",\"4.50\",0,0,0]],\"IsRight\":false}")]
-        [InlineData("12:00", "15:00", "{\"R\":\"-5.5\",\"D\":[[\"胜\",\"1.60\",1,0,0],[\"负\",\"2.20\",0,0,0]],\"IsRight\":false}")]
+        [InlineData("10:00", "20:00", "{\"R\":\"-5.5\",\"D\":[[\"胜\",\"1.15\",1,0,5],[\"负\",\"4.50\",0,0,0]],\"IsRight\":false}")]
+        [InlineData("12:00", "15:00", "{\"R\":\"-5.5\",\"D\":[[\"胜\",\"1.60\",1,0,5],[\"负\",\"2.20\",0,0,0]],\"IsRight\":false}")]
         [InlineData("09:30", "11:59", null)]
         public async Task RangQiu_takes_the_first_and_last_odds_of_the_window_and_grades_the_rise(string from, string to, string expected)
         {

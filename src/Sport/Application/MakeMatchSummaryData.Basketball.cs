@@ -136,7 +136,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks
             };
             return sides.Select((x, i) =>
             {
-                var change = lineMoved ? 0 : x.Last - x.First;
+                var change = lineMoved ? 0 : (x.Last - x.First) * 100;
                 var row = labels.Skip(i).Take(1).Cast<object>().ToList();
                 row.AddRange(new object[] { x.Price.ToString(CultureInfo.InvariantCulture), change > 0 ? 1 : 0, 0, change > 0 ? MatchSummaryAnalysis.Grade(change) : 0 });
                 return row;

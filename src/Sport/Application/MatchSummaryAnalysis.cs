@@ -122,7 +122,7 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
             var result = new PlayType5DataDto { R = kind == PlayType.EuropeOdds ? null : odds.LastData[2] };
             for (var i = 0; i < columns.Length; i++)
             {
-                var change = moved ? 0 : last[i] - first[i];
+                var change = moved ? 0 : (last[i] - first[i]) * 100;
                 result.D.Add(change > 0
                     ? new List<object> { labels[i], odds.LastData[columns[i]], 1, 0, Grade(change) }
                     : new List<object> { labels[i], odds.LastData[columns[i]], 0, 0, 0 });
@@ -145,7 +145,7 @@ namespace QuaviNia.XTime.SportAnalyse.Sport
         }
 
         /// <summary>
-        /// 概率上升的等级：0.5 以下 0，0.5–1 为 1，之后每满 1 加一，4 以上 5
+        /// 概率上升（百分点）的等级：0.5 以下 0，0.5–1 为 1，之后每满 1 加一，4 以上 5
         /// </summary>
         public static int Grade(decimal change) => change < 0.5m ? 0 : change < 1 ? 1 : change < 4 ? (int)change + 1 : 5;
 
