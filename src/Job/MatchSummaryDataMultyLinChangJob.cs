@@ -61,9 +61,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // The tenant has to be switched before the unit of work begins, so that the
                 // repository queries inside it are filtered to that tenant.
                 _currentTenant.Change(tenantId);
-                using (_unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
+                using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
                 {
                     await MatchSummaryDataAnalyse();
+                    await uow.CompleteAsync();
                 }
                 _logger.LogInformation("-----今日进行赛事采集结束！");
             }

@@ -72,7 +72,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // The tenant comes from the job parameters, so the Ended match query and the
                 // per-match lookups both run under that tenant.
                 _currentTenant.Change(args.TenantId);
-                using (_unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
+                using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
                 {
                     // IsAll is nullable. Both null and false mean only the listed match ids are
                     // checked.
@@ -88,7 +88,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                         var matchIds = matchs.Select(x => x.Id).ToList();
                         await SignalMatchDeal(matchIds);
                     }
-
+                    await uow.CompleteAsync();
                 }
                 _logger.LogInformation("-----单场比赛数据处理结束！");
             }
@@ -106,12 +106,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             foreach (var matchId in matchIds)
             {
                 var currentMatch = await _matchesRepository.FirstOrDefaultAsync(x => x.Id == matchId);
-                // A missing match id ends the whole loop through return rather than skipping just
-                // that id, so any ids after it are not checked.
+                // A missing match id is skipped; the ids after it are still checked.
                 if (currentMatch == null)
                 {
                     _logger.LogInformation("-----单场比赛数据处理结束！currentMatch==null");
-                    return;
+                    continue;
                 }
                 // Both services receive the same DTO, which copies the entity's fields one by one.
                 // A field added to Matches is not passed on unless it is also copied here.

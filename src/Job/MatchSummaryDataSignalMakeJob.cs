@@ -64,6 +64,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), requiresNew: true))
                 {
                     await SignalMatchDeal(args.MatchIds);
+                    await uow.CompleteAsync();
                 }
                 _logger.LogInformation($"-----创建单场比赛数据结束！");
             }
@@ -86,9 +87,8 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 if (currentMatch == null)
                 {
                     _logger.LogInformation($"-----创建单场比赛数据结束！currentMatch==null:{matchId}");
-                    // break, not continue: the first id with no stored match ends the run, so the
-                    // remaining ids are not processed.
-                    break;
+                    // An id with no stored match is skipped; the remaining ids are still processed.
+                    continue;
                 }
                 // The result is reset and saved first (a match without odds gets no other write),
                 // and the returned entity is what the summary builders get.

@@ -84,9 +84,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // The tenant is switched before the unit of work starts, so the repositories
                 // inside run against that tenant.
                 _currentTenant.Change(args.TenantId);
-                using (_unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
+                using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
                 {
                     await SectionProbabilityStatisticsDeal(args);
+                    await uow.CompleteAsync();
                 }
 
                 _logger.LogInformation($"-----单场比赛数据处理结束！");
@@ -152,6 +153,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             // statistics row.
             var sections = await _sectionsRepository.GetListAsync(x => sectionIds.Contains(x.Id));
 
+            // Result is read as a list of [playType, flag] pairs: an unset Result has none, and an
+            // entry with fewer than two elements is not a pair and is not counted.
+            List<List<int>> Pairs(string result) => string.IsNullOrEmpty(result) ? new() : JsonHelper.Deserialize<List<List<int>>>(result).Where(s => s.Count > 1).ToList();
+
             var createDtos = new List<SectionProbabilityStatisticsCreateRequestDto>();
             foreach (var section in sections)
             {
@@ -159,25 +164,23 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 // so the cost grows with sections times matches.
                 var matchesCount = matches.Count(x => x.SectionId == section.Id);
 
-                // Result is parsed as a list of [playType, flag] pairs; each pair needs at least
-                // two elements, and a null or malformed Result throws and aborts the whole run
-                // after the table was already cleared. A match counts once per play type even if
-                // several pairs share that type.
-                var countPlayType1 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 1) != null);
+                // A malformed Result throws and aborts the whole run after the table was already
+                // cleared. A match counts once per play type even if several pairs share that type.
+                var countPlayType1 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 1) != null);
                 // The recommend counts for each play type exclude pairs whose flag is -1, but they
                 // are computed and never written to the DTO below.
-                var recommendCountPlayType1 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 1 && s[1] != -1) != null);
+                var recommendCountPlayType1 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 1 && s[1] != -1) != null);
                 // Only a flag of exactly 1 counts as a hit; any other value besides -1 counts as
                 // predicted but not right.
-                var rightCountPlayType1 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 1 && s[1] == 1) != null);
+                var rightCountPlayType1 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 1 && s[1] == 1) != null);
 
-                var countPlayType2 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 2) != null);
-                var recommendCountPlayType2 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 2 && s[1] != -1) != null);
-                var rightCountPlayType2 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 2 && s[1] == 1) != null);
+                var countPlayType2 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 2) != null);
+                var recommendCountPlayType2 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 2 && s[1] != -1) != null);
+                var rightCountPlayType2 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 2 && s[1] == 1) != null);
 
-                var countPlayType3 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 3) != null);
-                var recommendCountPlayType3 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 3 && s[1] != -1) != null);
-                var rightCountPlayType3 = matches.Count(x => x.SectionId == section.Id && (JsonHelper.Deserialize<List<List<int>>>(x.Result)).FirstOrDefault(s => s[0] == 3 && s[1] == 1) != null);
+                var countPlayType3 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 3) != null);
+                var recommendCountPlayType3 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 3 && s[1] != -1) != null);
+                var rightCountPlayType3 = matches.Count(x => x.SectionId == section.Id && Pairs(x.Result).FirstOrDefault(s => s[0] == 3 && s[1] == 1) != null);
 
 
                 createDtos.Add(new SectionProbabilityStatisticsCreateRequestDto()

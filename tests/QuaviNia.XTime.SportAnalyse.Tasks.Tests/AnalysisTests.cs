@@ -101,7 +101,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         }
 
         [Fact]
-        public async Task SignalMake_job_resets_the_result_and_remakes_both_kinds_of_summary()
+        public async Task SignalMake_job_skips_an_unknown_id_resets_the_result_and_remakes_both_kinds_of_summary()
         {
             await using var host = await JobHost.CreateAsync();
             var (_, withOdds, without) = await SeedOddsAsync(host);
@@ -110,7 +110,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
                 await host.InScopeAsync(sp => sp.GetRequiredService<IMatchesAdminAppService>().UpdateAsync(id, new MatcheResultUpdateRequestDto { Result = new() { new() { 99, 1 } } }));
             }
 
-            await host.RunJobAsync<MatchSummaryDataSignalMakeJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"MatchIds\":[\"{withOdds.Id}\",\"{without.Id}\"]}}");
+            await host.RunJobAsync<MatchSummaryDataSignalMakeJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"MatchIds\":[\"{Guid.NewGuid()}\",\"{withOdds.Id}\",\"{without.Id}\"]}}");
 
             var matches = await host.ListAsync<Matches>();
             Assert.Equal(("1:0,2:0,3:0", ""), (Pairs(matches, withOdds.Id), Pairs(matches, without.Id)));
@@ -118,8 +118,10 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             Assert.Equal(3, (await host.ListAsync<MatchSummaryDataMulty>()).Count);
         }
 
-        [Fact]
-        public async Task SignalDeal_job_checks_every_finished_match_when_IsAll()
+        [Theory]
+        [InlineData("true")]
+        [InlineData("false")]
+        public async Task SignalDeal_job_checks_every_finished_match_when_IsAll_else_the_listed_ones_it_finds(string isAll)
         {
             await using var host = await JobHost.CreateAsync();
             var section = await Seed.SectionAsync(host, "ns2010");
@@ -140,7 +142,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
                 await sp.GetRequiredService<Sport.Admin.IMatchSummaryDataMultyAdminAppService>().UpdateAsync(finished.Id, PlayType.EuropeOdds, "[{\"CompanyId\":\"" + CompanyA + "\",\"D\":[[\"胜\",\"2\",1,0,1],[\"平\",\"3\",1,0,0],[\"负\",\"4\",0,0,0]]}]");
             });
 
-            await host.RunJobAsync<MatchSummaryDataSignalDealJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"IsAll\":true}}");
+            await host.RunJobAsync<MatchSummaryDataSignalDealJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"IsAll\":{isAll},\"MatchIds\":[\"{Guid.NewGuid()}\",\"{finished.Id}\"]}}");
 
             var matches = await host.ListAsync<Matches>();
             Assert.Equal(("1:0,2:-1,3:1,99:1", "3:0"), (Pairs(matches, finished.Id), Pairs(matches, playing.Id)));

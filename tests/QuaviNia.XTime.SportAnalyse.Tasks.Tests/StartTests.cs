@@ -40,5 +40,22 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
             var second = Assert.Single(rows, x => x.SectionId == other.Id);
             Assert.Equal((1, 0), (second.TotalCount, second.PlayType1Count));
         }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("[[1]]")]
+        public async Task Statistics_job_counts_a_match_without_a_result_pair_and_gives_it_none(string result)
+        {
+            await using var host = await JobHost.CreateAsync();
+            var section = await Seed.SectionAsync(host);
+            var yesterday = Seed.Date(DateTime.Now.AddDays(-1));
+            await Seed.MatchAsync(host, section, "ns1", yesterday, MatcheStatus.完场, result: "[[1,1]]");
+            await Seed.MatchAsync(host, section, "ns2", yesterday, MatcheStatus.完场, result: result);
+
+            await host.RunJobAsync<SectionProbabilityStatisticsJob>($"{{\"TenantId\":\"{JobHost.TenantId}\",\"TimeUnit\":\"Day\",\"Count\":3}}");
+
+            var row = Assert.Single(await host.ListAsync<SectionProbabilityStatistics>());
+            Assert.Equal((2, 1, 1), (row.TotalCount, row.PlayType1Count, row.PlayType1RightCount));
+        }
     }
 }
