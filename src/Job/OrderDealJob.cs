@@ -105,12 +105,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             {
                 return;
             }
-            // List.ForEach with an async lambda does not await each call, so a status change still
-            // running may not be reflected when UpdateManyAsync saves the list.
-            orders.ForEach(async x=>
+            // Each status change is awaited before UpdateManyAsync saves the list.
+            foreach (var x in orders)
             {
                 await _ordersManager.ChangeStatus(x, OrderStatus.PayTimeOut);
-            });
+            }
             // Saving with autoSave true writes the changed orders inside the current unit of work
             // instead of waiting for it to complete.
             await _ordersRepository.UpdateManyAsync(orders, true);
@@ -181,11 +180,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     // The distributed flag is set only after every order's commissions have been
                     // credited; if a credit throws, no order in the batch is flagged and all of
                     // them are picked up again on the next run.
-                    orders.ForEach(async x => 
+                    foreach (var x in orders)
                     {
                         await _ordersManager.ChangeDistributionStatus(x, OrderDistributionStatus.Distribution);
 
-                    });
+                    }
                     
                     await _ordersRepository.UpdateManyAsync(orders, true);
                 }

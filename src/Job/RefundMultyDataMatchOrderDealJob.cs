@@ -70,6 +70,7 @@ public class RefundMultyDataMatchOrderDealJob(ILogger<RefundMultyDataMatchOrderD
             else dateSpan = matchHelper.GetMatchDateSpanInt(args.Date.Value);
 
             await RefundOrderDeal(dateSpan[0], dateSpan[1],args.SportId);
+            await unitOfWork.CompleteAsync();
         }
         catch (Exception e)
         {
@@ -157,9 +158,9 @@ public class RefundMultyDataMatchOrderDealJob(ILogger<RefundMultyDataMatchOrderD
                     // the remaining orders or matches.
                     await refundOrdersAdminAppService.CreateAsync(input);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                   
+                    logger.LogError(e, "-----推荐退款订单创建错误！");
                 }
             }
             

@@ -62,11 +62,12 @@ public class SectionConfigAutoUpdateJob : IJob
             // tenant.
             _currentTenant.Change(args.TenantId);
 
-            using (_unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
+            using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
             {
                 // All replacements share one unit of work, so they are committed together when it
                 // completes.
                 await SectionConfigAutoUpdae(args);
+                await uow.CompleteAsync();
             }
 
             _logger.LogInformation("-----联赛配置自动更新结束！");
