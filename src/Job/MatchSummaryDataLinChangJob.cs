@@ -108,7 +108,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
         public async Task MatchSummaryDataAnalyse()
         {
-            using (_unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
+            using (var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(), true))
             {
                 QuaviNia.XTime.ScheduledTask.BackGroundTask.Tasks? task;
                 // The tenant filter is turned off only for this lookup, because the current tenant
@@ -181,6 +181,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                 {
                     await _makeMatchSummaryData.MatchSummaryDataLinChang(match);
                 }
+                await uow.CompleteAsync();
             }
         }
     }

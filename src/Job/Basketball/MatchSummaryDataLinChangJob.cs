@@ -70,6 +70,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                               requiresNew: true, isTransactional: false))
                 {
                     await MatchSummaryDataAnalyse();
+                    await uow.CompleteAsync();
                 }
                 _logger.LogInformation("-----今日进行篮球赛事推荐数据结束！");
             }
