@@ -12,7 +12,7 @@ using Status = QuaviNia.XTime.Enum.Status;
 namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
 {
     /// <summary>
-    /// Football analysis jobs (issue 5) and the rules they rest on: the odds window, the analysis, the pick and its verdict, the
+    /// Football analysis jobs and the rules they rest on: the odds window, the analysis, the pick and its verdict, the
     /// Result merge. Odds and pages use ids 2000-2999.
     /// </summary>
     public class AnalysisTests

@@ -11,7 +11,7 @@ using Status = QuaviNia.XTime.Enum.Status;
 
 namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
 {
-    /// <summary>The live/odds collection jobs (issue 3, second half) against the pages of ids 1000-1999.</summary>
+    /// <summary>The live/odds collection jobs against the pages of ids 1000-1999.</summary>
     public class LiveCollectionTests
     {
         private static readonly Guid NowScore = Guid.Parse("01a6fb59-f010-49df-8fbf-b0d46cbd3d70");
