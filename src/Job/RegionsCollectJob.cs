@@ -148,7 +148,7 @@ public class RegionsCollectJob : IJob, IUnitOfWorkEnabled
                 _logger.LogInformation("-----获取运动列表开始！");
                 //获取所有运动
                 var sports =
-                    await _sportsRepository.GetListAsync(x => x.ChannelId == args.ChannelId && (int)x.Status == 1);
+                    await _sportsRepository.GetListAsync(x => x.ChannelId == args.ChannelId && x.Status == Status.Enable);
                 _logger.LogInformation("-----获取运动列表结束！");
                 if (sports.Any())
                 {

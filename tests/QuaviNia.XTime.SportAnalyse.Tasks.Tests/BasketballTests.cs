@@ -65,9 +65,9 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
 
             var rows = await host.ListAsync<MatchSummaryDatas>();
             Assert.All(rows, x => Assert.Equal(match.Id, x.MatchId));
-            Assert.Equal("{\"R\":\"-6.5\",\"D\":[[\"胜\",\"1.15\",0,0,0],[\"负\",\"4.50\",0,0,0]],\"IsRight\":false}", rows.Single(x => x.Type == (PlayType)3).Data);
-            Assert.Equal("{\"R\":\"215.5\",\"D\":[[\"1.85\",1,0,3],[\"1.95\",0,0,0]],\"IsRight\":false}", rows.Single(x => x.Type == (PlayType)1).Data);
-            Assert.Equal("[[\"胜\",\"1.40\",1,0,5],[\"负\",\"2.90\",0,0,0]]", rows.Single(x => x.Type == (PlayType)2).Data);
+            Assert.Equal("{\"R\":\"-6.5\",\"D\":[[\"胜\",\"1.15\",0,0,0],[\"负\",\"4.50\",0,0,0]],\"IsRight\":false}", rows.Single(x => x.Type == PlayType.Asian).Data);
+            Assert.Equal("{\"R\":\"215.5\",\"D\":[[\"1.85\",1,0,3],[\"1.95\",0,0,0]],\"IsRight\":false}", rows.Single(x => x.Type == PlayType.FootballLet).Data);
+            Assert.Equal("[[\"胜\",\"1.40\",1,0,5],[\"负\",\"2.90\",0,0,0]]", rows.Single(x => x.Type == PlayType.EuropeOdds).Data);
             var matches = await host.ListAsync<Matches>();
             Assert.Equal("[[3,0],[1,0],[2,0]]", matches.Single(x => x.Id == match.Id).Result);
         }
