@@ -402,7 +402,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
                     }
 
                     var bIsWalking = false;
-                    bool.TryParse(isWalking.ToString(), out bIsWalking);
+                    bool.TryParse(isWalking, out bIsWalking);
                     // -1 stands for "no index" when the field is null or unparsable.
                     var dInitialIndex = -1.0M;
                     try
