@@ -151,7 +151,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
             // The sort runs in the database, the rows are materialized, and only then are
             // duplicate matches removed and 60 taken. Example: 80 matches with 5 rows each give
             // 400 joined rows, which collapse to 80 matches, and the 60 newest are kept.
-            var matchIds = matchesQuery.Join(matchDatasQuery,
+            var matches = matchesQuery.Join(matchDatasQuery,
                 match => match.Id,
                 matchData => matchData.MatchId,
                 (match, matchData) => new { match, matchData })
@@ -162,9 +162,9 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job
 
             // When the section has no matches with data, nothing is logged and no config is
             // updated.
-            if (matchIds.Any())
+            if (matches.Any())
             {
-                var matchIdList =  matchIds.Select(x => x.Id).ToList();
+                var matchIdList =  matches.Select(x => x.Id).ToList();
                 if (!matchIdList.Any())
                 {
                     _logger.LogInformation($"-----联赛：{sectionId}配置效果测试，!matchIds.Any()");
