@@ -21,7 +21,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
 
             var companies = await host.ListAsync<Companies>();
             Assert.Equal(new[] { "ttbLCJQ3101", "ttbLCJQ3102", "ttbLCRQ3101", "ttbLCRQ3102", "ttbLCSPF3101", "ttbLCSPF3102" }, companies.Select(x => x.Code).Order());
-            Assert.Equal(PlayType.Europe, companies.Single(x => x.Code == "ttbLCRQ3102").Type);
+            Assert.Equal(PlayType.BasketballRangQiu, companies.Single(x => x.Code == "ttbLCRQ3102").Type);
             var mappings = await host.ListAsync<SourceSiteCompanies>();
             Assert.Equal(6, mappings.Count);
             Assert.All(mappings, x => Assert.Equal((TiTan007, x.Code, x.Type, x.Title), (x.SourceSiteId, companies.Single(c => c.Id == x.CompanyId).Code,
@@ -94,11 +94,11 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Tests
         /// <summary>A titan007 company of code <paramref name="code"/> configured for the section, window today from-to.</summary>
         private static Task ConfigureAsync(JobHost host, Sections section, string code, string from, string to) => host.InScopeAsync(async sp =>
         {
-            var company = await sp.GetRequiredService<SourceSiteCompaniesManager>().CreateAsync(TiTan007, Seed.BasketballId, PlayType.Europe, "澳门", code,
+            var company = await sp.GetRequiredService<SourceSiteCompaniesManager>().CreateAsync(TiTan007, Seed.BasketballId, PlayType.BasketballRangQiu, "澳门", code,
                 "", "", "", Guid.NewGuid(), Status.Normal, 0, true);
             await sp.GetRequiredService<ISourceSiteCompaniesRepository>().InsertAsync(company, true);
             var config = $"{{\"DealTime\":{{\"Type\":2,\"Value\":\"00:00\"}},\"StartTime\":{{\"Type\":2,\"Value\":\"{from}\"}},\"EndTime\":{{\"Type\":2,\"Value\":\"{to}\"}}}}";
-            var sectionConfig = await sp.GetRequiredService<SectionConfigsManager>().CreateAsync(JobHost.TenantId, section.Id, PlayType.Europe, company.CompanyId!.Value, config, "");
+            var sectionConfig = await sp.GetRequiredService<SectionConfigsManager>().CreateAsync(JobHost.TenantId, section.Id, PlayType.BasketballRangQiu, company.CompanyId!.Value, config, "");
             await sp.GetRequiredService<ISectionConfigsRepository>().InsertAsync(sectionConfig, true);
         });
     }

@@ -131,7 +131,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
                     // written.
                     if (!compaies.Any()) return;
 
-                    PlayType type = PlayType.Europe;
+                    PlayType type = PlayType.BasketballRangQiu;
                     foreach (var company in compaies)
                     {
                         // The code joins the basketball prefix, a bet-type tag and the source id;
@@ -198,7 +198,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
 
                     if (!compaies.Any()) return;
 
-                    PlayType type = PlayType.Won;
+                    PlayType type = PlayType.BasketballJinQiu;
                     foreach (var company in compaies)
                     {                     
 
@@ -257,7 +257,7 @@ namespace QuaviNia.XTime.SportAnalyse.Tasks.Job.Basketball
 
                     if (!compaies.Any()) return;
 
-                    PlayType type = PlayType.SheaPeel;
+                    PlayType type = PlayType.BasketballShengPingFu;
                     foreach (var company in compaies)
                     {
 

@@ -17,7 +17,7 @@ namespace QuaviNia.XTime.SportAnalyse.Enum
         Range = 4, JinQiu, ShengPingFu,
         LinChangJinQiu, LinChangRangQiu, LinChangShengPingFu, ChangRangQiu, ChangShengPingFu,
         让球, 不让球, 全场,
-        Europe, Won, SheaPeel,
+        BasketballRangQiu, BasketballJinQiu, BasketballShengPingFu,
         Euro, Path, MatchCode, MatchCode1X2, MatchCode3I1,
         EuropaCup, UpperHalf, DowmHalf,
         /// <summary>三合一赔率页的第 1、2、3 张表</summary>
